@@ -1,0 +1,9 @@
+static class LicenseMessages {
+	public static string ReadErrorFormat = string.Empty;
+	public static string ReadErrorTitle = string.Empty;
+	public static string StatusMessage = string.Empty;
+	public static string LicenseHeader = string.Empty;
+	public static string DefaultProductName = string.Empty;
+	public static string WriteErrorFormat = string.Empty;
+	public static string WriteErrorTitle = string.Empty;
+}

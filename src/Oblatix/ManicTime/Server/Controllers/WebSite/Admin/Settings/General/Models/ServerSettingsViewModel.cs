@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General.Models;
+
+public class ServerSettingsViewModel
+{
+	/// <summary>
+	/// When false, the view shows ServerUrl read-only.
+	/// </summary>
+	public bool IsServerUrlEditable { get; set; }
+	public string? ServerUrl { get; set; }
+}

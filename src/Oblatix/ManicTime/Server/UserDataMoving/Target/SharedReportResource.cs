@@ -1,0 +1,24 @@
+using Oblatix.ManicTime.Server.SharedReports;
+
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+public class SharedReportResource
+{
+    public int Id { get; set; }
+    public string? Hash { get; set; }
+    public string? Name { get; set; }
+    public string[]? TagCombinations { get; set; }
+    public int BillableFilterType { get; set; }
+
+    /// <summary>
+    /// Property-for-property copy of a SharedReport, used as a transfer resource.
+    /// </summary>
+    public static SharedReportResource Create(SharedReport sharedReport) => new()
+    {
+        Id = sharedReport.Id,
+        Hash = sharedReport.Hash,
+        Name = sharedReport.Name,
+        TagCombinations = sharedReport.TagCombinations,
+        BillableFilterType = sharedReport.BillableFilterType
+    };
+}

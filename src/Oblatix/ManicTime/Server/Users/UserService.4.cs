@@ -1,0 +1,98 @@
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General.Models;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.SystemInformation;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    public async Task ClearSystemDataAsync(int userId, CancellationToken cancellationToken = default)
+    {
+        var appSettings = _globalAppSettings.GetSnapshot();
+        IGlobalAppSettingsUpdater updater;
+        if (appSettings.AuthenticationType() == "OpenIdConnect" && appSettings.MultitenancyEnabled())
+        {
+            updater = await _globalAppSettings.GetUpdaterAsync(CancellationToken.None);
+        }
+        else
+        {
+            updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+        }
+
+        using var globalAppSettings = updater;
+
+        // Delete custom days from custom worktime settings related to this user
+        var customWorkTimeSettings = globalAppSettings.GetWorkTimeCustomWorkTime();
+        var toRemove = customWorkTimeSettings.Where(x => x.UserId == userId).ToArray();
+        if (toRemove.Any())
+        {
+            customWorkTimeSettings.RemoveRange(toRemove);
+            globalAppSettings.SetWorkTimeCustomWorkTime(customWorkTimeSettings);
+            await globalAppSettings.CommitAsync(cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
+    {
+        using var __t = Profiler.Task("UserService.Delete");
+
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
+        var user = users.SingleOrDefault();
+        if (user == null || user.Deleted)
+        {
+            return;
+        }
+
+        user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
+
+        // Remove specific cached details
+        await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task DeletePrivateTimelinesAsync(int userId, CancellationToken cancellationToken = default)
+    {
+        // Remove all private user timelines
+        var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+        var privateTimelines = timelines.Where(t => t.IsPrivateUserTimeline(userId));
+        foreach (var privateTimeline in privateTimelines)
+        {
+            await _timelineService.DeleteTimelineAsync(privateTimeline.TimelineKey, "DeleteUser", cancellationToken: cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken = default)
+    {
+        using var __t = Profiler.Task("UserService.ForgetPasswordAsync");
+
+        if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || manicTimeUser.PasswordResetDate is null)
+        {
+            throw new ArgumentException("ForgetPassword arguments are missing.");
+        }
+
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
+        var user = users.SingleOrDefault();
+        if (user == null || !string.IsNullOrEmpty(user.LockSecret))
+        {
+            return null;
+        }
+
+        ServerUser updated = user.ForgetPassword(TripleDesHelper.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
+
+        updated = await _userDatabase.SaveAsync(updated, cancellationToken).ConfigureAwait(false);
+
+        return updated;
+    }
+}
