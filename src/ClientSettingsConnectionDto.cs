@@ -7,19 +7,23 @@ internal static class KeyBootstrap
 {
     internal static void LoadKey()
     {
-        var keyText = "TRIPLE_DES_KEY_PLACEHOLDER";
+        var keyText = ConfiguredKey("Server_TripleDesKey");
 
         TripleDesHelper.SetKeyBytes(keyText.Select(x => (byte)x).ToArray());
-        XmlEncryptionHelper.SetKey(Convert.FromBase64String("XML_ENCRYPTION_KEY_BASE64_PLACEHOLDER"));
+        XmlEncryptionHelper.SetKey(Convert.FromBase64String(ConfiguredKey("Server_XmlEncryptionKey")));
     }
 
     internal static void LoadIv()
     {
-        var ivText = "TRIPLE_DES_IV_PLACEHOLDER";
+        var ivText = ConfiguredKey("Server_TripleDesIv");
 
         TripleDesHelper.SetIvBytes(ivText.Select(x => (byte)x).ToArray());
-        XmlEncryptionHelper.SetIv(Convert.FromBase64String("XML_ENCRYPTION_IV_BASE64_PLACEHOLDER"));
+        XmlEncryptionHelper.SetIv(Convert.FromBase64String(ConfiguredKey("Server_XmlEncryptionIv")));
     }
+
+    /// <summary>The keys are not in the code: each is read from its environment variable.</summary>
+    private static string ConfiguredKey(string name) =>
+        Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException("The environment variable " + name + " is not set.");
 }
 
 internal static class TripleDesHelper

@@ -132,6 +132,7 @@ public class WebHostController
 
             _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
             return start && _webHost.Start() ? _webHost.Url : null;
@@ -147,6 +148,14 @@ public class WebHostController
                 ApplicationLog.WriteInfo("Minimum activity date: {0}", minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
         }
+    }
+
+    /// <summary>Starts what Initialize prepared (the Windows service's start).</summary>
+    public void Start(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        _webHost.Start();
+        ConsoleWriter.Info("Listening on " + _webHost.Url);
     }
 
     public void Shutdown()

@@ -1,0 +1,47 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Screenshots;
+using Oblatix.ManicTime.Shared.StartupServices;
+
+namespace Oblatix.ManicTime.Server.Web;
+
+public static class AutofacConfiguratorFactory
+{
+    public static AutofacConfigurator Create(GlobalAppSettings settings, ServerStartupArguments arguments) => new(settings, arguments);
+}
+
+/// <summary>Builds the server's one container.</summary>
+public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArguments arguments)
+{
+    public IServiceProvider Configure()
+    {
+        IContainer? container = null;
+        var builder = new ContainerBuilder();
+        builder.Register(_ => container!).As<IContainer>().ExternallyOwned();
+        builder.RegisterInstance(settings);
+        builder.RegisterInstance(arguments);
+        builder.Register(_ => settings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterInstance(LoggerFactory.Create(l => l.AddProvider(new FileLoggerProvider(new FileLoggerWriter(settings))))).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+        builder.RegisterInstance(TimeProvider.System);
+
+        // Startup services, in the order they start: storage first.
+        builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<StartupServiceController>().SingleInstance();
+
+        builder.RegisterModule<ManicTimeAuthenticationModule>();
+        builder.RegisterActiveDirectory();
+        builder.RegisterType<RequestTypeCache>().SingleInstance();
+        builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
+
+        container = builder.Build();
+        return new AutofacServiceProvider(container);
+    }
+}

@@ -1,0 +1,40 @@
+using Autofac;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Ui;
+
+namespace Oblatix.ManicTime.Server.Web;
+
+public class Startup(IContainer container, IConfiguration configuration)
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddControllers().AddNewtonsoftJson();
+        services.RegisterDataProtection(container);
+        // A fixed application name keeps the keys (and the tokens they protect) valid after a restart.
+        services.AddDataProtection().SetApplicationName("Server");
+
+        // No probing of the Azure instance metadata address, and nothing sent without a connection string.
+        services.AddApplicationInsightsTelemetry(o =>
+        {
+            o.EnableAzureInstanceMetadataTelemetryModule = false;
+            o.EnableQuickPulseMetricStream = false;
+        });
+        services.Configure<TelemetryConfiguration>(c => c.DisableTelemetry = string.IsNullOrEmpty(configuration["ApplicationInsights:ConnectionString"]));
+        services.Configure<AppInsightsSamplingSettings>(configuration.GetSection("AppInsightsSampling"));
+    }
+
+    public void Configure(IApplicationBuilder app)
+    {
+        app.UseRouting();
+        app.UseAuthentication();
+        app.UseUi();
+        app.UseAuthorization();
+        app.ConfigureAppInsights();
+        app.UseEndpoints(e => e.MapControllers());
+    }
+}

@@ -1,0 +1,111 @@
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
+using Oblatix.ManicTime.Shared.Storage;
+
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+/// <summary>
+/// The base configuration (appsettings.json beside the binary, then environment variables with the
+/// prefix "Server_", then the command line) under the values stored in the server database by scope.
+/// </summary>
+public class GlobalAppSettings
+{
+    public const string GlobalScope = "Global";
+    private const string SettingsTable = "Settings";
+
+    public GlobalAppSettings(IConfiguration configuration)
+    {
+        Configuration = configuration;
+    }
+
+    public IConfiguration Configuration { get; }
+
+    /// <summary>Set when the storage starts; until then only the base configuration is read.</summary>
+    public JsonStore? Store { get; set; }
+
+    public static GlobalAppSettings Create(string[] commandLine) =>
+        new(new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true)
+            .AddEnvironmentVariables("Server_")
+            .AddCommandLine(commandLine)
+            .Build());
+
+    public IGlobalAppSettingsSnapshot GetSnapshot() => new GlobalAppSettingsSnapshot(Configuration, ReadStored(GlobalScope));
+
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
+        Task.FromResult<IGlobalAppSettingsUpdater>(new GlobalAppSettingsUpdater(this, GlobalScope));
+
+    internal Dictionary<string, string> ReadStored(string scope) =>
+        Store?.Get<Dictionary<string, string>>(SettingsTable, scope) ?? new Dictionary<string, string>();
+
+    internal void WriteStored(string scope, Dictionary<string, string> values) =>
+        (Store ?? throw new InvalidOperationException("The storage has not started.")).Put(SettingsTable, scope, values);
+}
+
+public interface IGlobalAppSettingsSnapshot
+{
+    T Get<T>(string key);
+}
+
+internal class GlobalAppSettingsSnapshot(IConfiguration configuration, IReadOnlyDictionary<string, string> stored) : IGlobalAppSettingsSnapshot
+{
+    public T Get<T>(string key)
+    {
+        // Today always comes from the system clock: it feeds an expiry check.
+        if (key == "dateNow" && typeof(T) == typeof(DateOnly))
+            return (T)(object)DateOnly.FromDateTime(DateTime.Now);
+        if (stored.TryGetValue(key, out var json))
+            return JsonConvert.DeserializeObject<T>(json)!;
+        return configuration.GetSection(key).Get<T>()!;
+    }
+}
+
+public interface IGlobalAppSettingsUpdater : IDisposable
+{
+    void Set<T>(string key, T value);
+    void Delete(string key);
+    IEnumerable<string> GetAllRootKeys();
+    Task CommitAsync(CancellationToken cancellationToken = default);
+}
+
+internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
+{
+    private readonly GlobalAppSettings _settings;
+    private readonly string _scope;
+    private readonly Dictionary<string, string> _values;
+
+    public GlobalAppSettingsUpdater(GlobalAppSettings settings, string scope)
+    {
+        _settings = settings;
+        _scope = scope;
+        _values = settings.ReadStored(scope);
+    }
+
+    public void Set<T>(string key, T value) => _values[key] = JsonConvert.SerializeObject(value);
+
+    public void Delete(string key) => _values.Remove(key);
+
+    public IEnumerable<string> GetAllRootKeys() => _values.Keys.ToArray();
+
+    public Task CommitAsync(CancellationToken cancellationToken = default)
+    {
+        _settings.WriteStored(_scope, _values);
+        return Task.CompletedTask;
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
+public static class GlobalAppSettingsSnapshotExtensions
+{
+    public static string DataDir(this IGlobalAppSettingsSnapshot snapshot) => Path.GetFullPath(snapshot.Get<string>("DataDir"));
+
+    public static string LogsDir(this IGlobalAppSettingsSnapshot snapshot) => Path.GetFullPath(snapshot.Get<string>("LogsDir"));
+
+    public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<DateTime?>("MinActivityDate");
+
+    public static string Url(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("Url");
+}

@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+
+namespace Oblatix.ManicTime.Shared.Helpers;
+
+public static class ObjectExtensions
+{
+    public static string ToJson(this object value) => JsonConvert.SerializeObject(value);
+}
+
+public static class TypeExtensions
+{
+    public static T? GetCustomAttribute<T>(this Type type, bool inherit) where T : Attribute =>
+        System.Reflection.CustomAttributeExtensions.GetCustomAttribute<T>(type, inherit);
+}
