@@ -2,12 +2,18 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
+using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Storage;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Web;
 
@@ -31,13 +37,21 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
         builder.RegisterInstance(TimeProvider.System);
 
+        builder.Register(_ => new JsonStore(Path.Combine(settings.GetSnapshot().DataDir(), "Server.db"))).SingleInstance();
+
         // Startup services, in the order they start: storage first.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<BuiltInAdministratorStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
 
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterActiveDirectory();
+        builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
+        builder.RegisterType<UserContextAccessor>().AsSelf().As<IAuthorizationTokenAccessor>().As<IUserAccessor>().As<IUserContextScopeFactory>().SingleInstance();
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<Uris>().As<IUris>().SingleInstance();
         builder.RegisterType<RequestTypeCache>().SingleInstance();
         builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
 

@@ -1,10 +1,12 @@
 using Autofac;
+using Microsoft.AspNetCore.Authentication.BearerToken;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Ui;
 
 namespace Oblatix.ManicTime.Server.Web;
@@ -13,7 +15,9 @@ public class Startup(IContainer container, IConfiguration configuration)
 {
     public void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers().AddNewtonsoftJson();
+        services.AddControllers(o => o.Filters.Add<ExceptionStatusCodeFilter>()).AddNewtonsoftJson();
+        services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
+        services.AddAuthorization();
         services.RegisterDataProtection(container);
         // A fixed application name keeps the keys (and the tokens they protect) valid after a restart.
         services.AddDataProtection().SetApplicationName("Server");
@@ -31,6 +35,7 @@ public class Startup(IContainer container, IConfiguration configuration)
     public void Configure(IApplicationBuilder app)
     {
         app.UseRouting();
+        app.UseMiddleware<RopcgResponseMiddleware>();
         app.UseAuthentication();
         app.UseUi();
         app.UseAuthorization();

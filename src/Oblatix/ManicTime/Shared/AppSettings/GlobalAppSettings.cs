@@ -63,6 +63,7 @@ internal class GlobalAppSettingsSnapshot(IConfiguration configuration, IReadOnly
 
 public interface IGlobalAppSettingsUpdater : IDisposable
 {
+    T? Get<T>(string key);
     void Set<T>(string key, T value);
     void Delete(string key);
     IEnumerable<string> GetAllRootKeys();
@@ -81,6 +82,8 @@ internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
         _scope = scope;
         _values = settings.ReadStored(scope);
     }
+
+    public T? Get<T>(string key) => _values.TryGetValue(key, out var json) ? JsonConvert.DeserializeObject<T>(json) : default;
 
     public void Set<T>(string key, T value) => _values[key] = JsonConvert.SerializeObject(value);
 

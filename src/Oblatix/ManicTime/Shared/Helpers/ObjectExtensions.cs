@@ -12,3 +12,8 @@ public static class TypeExtensions
     public static T? GetCustomAttribute<T>(this Type type, bool inherit) where T : Attribute =>
         System.Reflection.CustomAttributeExtensions.GetCustomAttribute<T>(type, inherit);
 }
+
+public static class StringExtensions
+{
+    public static bool EqualsIgnoringCase(this string value, string other) => string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+}

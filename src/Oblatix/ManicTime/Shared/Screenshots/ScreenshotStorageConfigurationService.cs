@@ -1,9 +1,10 @@
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Shared.Screenshots;
 
-/// <summary>Screenshots are kept on the local disk, in the screenshots folder under the data folder.</summary>
+/// <summary>Screenshots are kept on the local disk, in the configured screenshots folder.</summary>
 public class ScreenshotStorageConfigurationService(GlobalAppSettings settings) : IStartupService
 {
     public static string DefaultProviderName { get; set; } = "LocalDisk";
@@ -12,7 +13,7 @@ public class ScreenshotStorageConfigurationService(GlobalAppSettings settings) :
     {
         if (DefaultProviderName != "LocalDisk")
             throw new NotSupportedException("Screenshot storage provider '" + DefaultProviderName + "' is not supported.");
-        Directory.CreateDirectory(Path.Combine(settings.GetSnapshot().DataDir(), "Screenshots"));
+        Directory.CreateDirectory(settings.GetSnapshot().GetScreenshotsSettings().Dir!);
         return Task.CompletedTask;
     }
 

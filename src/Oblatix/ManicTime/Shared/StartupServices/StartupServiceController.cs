@@ -32,7 +32,7 @@ public class StartupServiceController(IEnumerable<IStartupService> services)
 }
 
 /// <summary>Opens (and creates) the server database in the data folder.</summary>
-public class StorageConfigurationStartupService(GlobalAppSettings settings) : IStartupService
+public class StorageConfigurationStartupService(GlobalAppSettings settings, JsonStore store) : IStartupService
 {
     public static string DefaultProviderName { get; set; } = "SQLite";
 
@@ -40,9 +40,9 @@ public class StorageConfigurationStartupService(GlobalAppSettings settings) : IS
     {
         if (DefaultProviderName != "SQLite")
             throw new NotSupportedException("Storage provider '" + DefaultProviderName + "' is not supported.");
-        var path = Path.Combine(settings.GetSnapshot().DataDir(), "Server.db");
-        ApplicationLog.WriteInfo("Database: {0}", path);
-        settings.Store = new JsonStore(path);
+        ApplicationLog.WriteInfo("Database: {0}", store.Path);
+        store.Open();
+        settings.Store = store;
         return Task.CompletedTask;
     }
 

@@ -16,7 +16,15 @@ public class JsonStore
 
     public JsonStore(string path)
     {
+        Path = path;
         _connectionString = new SqliteConnectionStringBuilder { DataSource = path, Pooling = true }.ToString();
+    }
+
+    public string Path { get; }
+
+    /// <summary>Opens the database file, creating it when it is missing.</summary>
+    public void Open()
+    {
         Execute(command =>
         {
             command.CommandText = "PRAGMA journal_mode=WAL";

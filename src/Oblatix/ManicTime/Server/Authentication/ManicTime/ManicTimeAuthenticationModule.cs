@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Security;
 
 namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 
@@ -8,5 +9,7 @@ public class ManicTimeAuthenticationModule : Module
     protected override void Load(ContainerBuilder builder)
     {
         builder.RegisterType<DirectoryXmlRepository>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<UserSignIn>().SingleInstance();
     }
 }

@@ -7,8 +7,6 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Configuration;
-using Oblatix.ManicTime.Shared.Configuration.Scopes;
-using Oblatix.ManicTime.Shared.Configuration.ValuePathes;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Users;

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.ClientSettings;
+
+public enum ClientValidStatus
+{
+    Invalid,
+    Verified
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>Answered with 404.</summary>
+public class NotFoundException(string message) : Exception(message);
+
+/// <summary>Answered with 400.</summary>
+public class OperationValidationException(string message) : Exception(message);

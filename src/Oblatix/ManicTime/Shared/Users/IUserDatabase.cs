@@ -1,0 +1,39 @@
+namespace Oblatix.ManicTime.Shared.Users;
+
+public interface IUserDatabase
+{
+    Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
+
+    Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken);
+
+    Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
+
+    Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
+
+    Task DeleteAsync(int userId, CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// Which users to read. Archived and deleted users are left out unless the query includes them.
+/// </summary>
+public record UserDatabaseQuery
+{
+    public static UserDatabaseQuery All { get; } = new();
+
+    public int[]? UserIds { get; init; }
+    public string? UserType { get; init; }
+    public string? UserKey { get; init; }
+    public bool IncludeArchived { get; init; }
+    public bool IncludeMarkedAsDeleted { get; init; }
+
+    public UserDatabaseQuery WithUserIds(params int[] userIds) => this with { UserIds = userIds };
+
+    public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey) => this with { UserType = userType, UserKey = userKey };
+
+    public bool Matches(ServerUser user) =>
+        (UserIds == null || UserIds.Contains(user.UserId))
+        && (UserType == null || user.UserType == UserType)
+        && (UserKey == null || user.UserKey == UserKey)
+        && (IncludeArchived || !user.Archived)
+        && (IncludeMarkedAsDeleted || !user.Deleted);
+}
