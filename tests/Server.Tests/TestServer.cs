@@ -51,6 +51,23 @@ public sealed class TestServer : IDisposable
 
     public T Resolve<T>() => Services.GetRequiredService<T>();
 
+    public Task<HttpResponseMessage> RequestTokenAsync(string username, string password) =>
+        Client.PostAsync("api/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password", ["username"] = username, ["password"] = password,
+        }));
+
+    /// <summary>A client that carries the bearer token of the signed-in user.</summary>
+    public async Task<HttpClient> SignInAsync(string username = AdminName, string password = AdminPassword)
+    {
+        var response = await RequestTokenAsync(username, password);
+        response.EnsureSuccessStatusCode();
+        var token = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("accessToken").GetString();
+        var client = new HttpClient { BaseAddress = new Uri(Url) };
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
     private void Start()
     {
         var arguments = new ServerStartupArguments(Arguments);
