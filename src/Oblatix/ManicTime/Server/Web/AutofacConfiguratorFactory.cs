@@ -4,15 +4,21 @@ using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Storage;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Web;
@@ -52,6 +58,12 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
         builder.RegisterType<Uris>().As<IUris>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().As<ITimelineRepository>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
+        builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterType<RequestTypeCache>().SingleInstance();
         builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
 

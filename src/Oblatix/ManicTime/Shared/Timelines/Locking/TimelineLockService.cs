@@ -1,0 +1,28 @@
+using System.Collections.Concurrent;
+
+namespace Oblatix.ManicTime.Shared.Timelines.Locking;
+
+/// <summary>One lock a timeline: waits up to the given time for it, and releases it on dispose.</summary>
+public class TimelineLockService
+{
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new();
+
+    public async Task<IDisposable> LockTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        var semaphore = _locks.GetOrAdd(timelineKey, _ => new SemaphoreSlim(1, 1));
+        if (!await semaphore.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
+            throw new TimeoutException($"Timeline {timelineKey} is locked by another update.");
+        return new Release(semaphore);
+    }
+
+    private sealed class Release(SemaphoreSlim semaphore) : IDisposable
+    {
+        private int _released;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _released, 1) == 0)
+                semaphore.Release();
+        }
+    }
+}
