@@ -1,5 +1,3 @@
-using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Users.Models;
-using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared.TimeProviders;
 using System;

@@ -1,10 +1,6 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Settings.General;
 using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Shared.Caching;
-using Oblatix.ManicTime.Shared.Diagnostics;
-using Oblatix.ManicTime.Shared.Licensing;
-using Oblatix.ManicTime.Shared.Services;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Users;
 

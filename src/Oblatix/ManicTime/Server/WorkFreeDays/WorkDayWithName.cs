@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Server.WorkFreeDays;
+
+/// <summary>A named day, such as a public holiday.</summary>
+public record WorkDayWithName(DateOnly Date, string Name);
