@@ -17,6 +17,9 @@ public class UserContext(ServerUser user, AuthorizationToken token, SettingsScop
 public interface IUserContextScopeFactory
 {
     IDisposable Create(UserContext context);
+
+    /// <summary>Runs the task as the given user.</summary>
+    Task UserContextScopeAsync(int userId, CancellationToken cancellationToken, Func<Task> task);
 }
 
 /// <summary>
@@ -38,8 +41,21 @@ public class UserContextAccessor(IHttpContextAccessor httpContextAccessor, IUser
     public IDisposable Create(UserContext context)
     {
         var previous = s_current.Value;
+        var previousScope = GlobalAppSettings.CurrentScope;
         s_current.Value = context;
-        return new Scope(() => s_current.Value = previous);
+        GlobalAppSettings.CurrentScope = context.Scope;
+        return new Scope(() =>
+        {
+            s_current.Value = previous;
+            GlobalAppSettings.CurrentScope = previousScope;
+        });
+    }
+
+    public async Task UserContextScopeAsync(int userId, CancellationToken cancellationToken, Func<Task> task)
+    {
+        var user = (await userDatabase.GetUsersAsync(cancellationToken, userId)).Single();
+        using (Create(new UserContext(user, await CreateTokenAsync(user, cancellationToken), SettingsScopes.User(userId))))
+            await task();
     }
 
     public async Task<AuthorizationToken> CreateTokenAsync(ServerUser user, CancellationToken cancellationToken)

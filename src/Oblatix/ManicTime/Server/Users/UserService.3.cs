@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Errors.Exceptions;
 using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -8,26 +7,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService {
   readonly ITimelineRepository _timelineRepository;
-  readonly IUserDatabase _userDatabase;
-  readonly IUsersLicensesChecker _usersLicensesChecker;
-  readonly IGlobalAppSettings _globalAppSettings;
-  readonly ITokenGenerator _tokenGenerator;
-  readonly ILogger<UserService> _logger;
-
-  public UserService(
-    ITimelineRepository timelineRepository,
-    IUserDatabase userDatabase,
-    IUsersLicensesChecker usersLicensesChecker,
-    IGlobalAppSettings globalAppSettings,
-    ITokenGenerator tokenGenerator,
-    ILogger<UserService> logger) {
-    _timelineRepository = timelineRepository;
-    _userDatabase = userDatabase;
-    _usersLicensesChecker = usersLicensesChecker;
-    _globalAppSettings = globalAppSettings;
-    _tokenGenerator = tokenGenerator;
-    _logger = logger;
-  }
 
   public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken) {
     using var profilerScope = Profiler.Task($"{nameof(UserService)}.{nameof(ChangeUserEmailAsync)}");

@@ -45,23 +45,6 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
-    {
-        using var __t = Profiler.Task("UserService.Delete");
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
-        var user = users.SingleOrDefault();
-        if (user == null || user.Deleted)
-        {
-            return;
-        }
-
-        user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-
-        // Remove specific cached details
-        await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
-    }
-
     public async Task DeletePrivateTimelinesAsync(int userId, CancellationToken cancellationToken = default)
     {
         // Remove all private user timelines
@@ -73,26 +56,4 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken = default)
-    {
-        using var __t = Profiler.Task("UserService.ForgetPasswordAsync");
-
-        if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || manicTimeUser.PasswordResetDate is null)
-        {
-            throw new ArgumentException("ForgetPassword arguments are missing.");
-        }
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
-        var user = users.SingleOrDefault();
-        if (user == null || !string.IsNullOrEmpty(user.LockSecret))
-        {
-            return null;
-        }
-
-        ServerUser updated = user.ForgetPassword(TripleDesHelper.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
-
-        updated = await _userDatabase.SaveAsync(updated, cancellationToken).ConfigureAwait(false);
-
-        return updated;
-    }
 }

@@ -6,26 +6,12 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-	{
-		using Profiler profiler = Profiler.Task("UserService.GetOrCreateUsersAsync");
-		List<ServerUser> users = new();
-		
-		foreach (IUserSource user in userSources)
-		{
-			GetOrCreateUserResult result = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-			users.Add(result.ServerUser);
-		}
-
-		return users.ToArray();
-	}
-
 	public async Task<bool> IsUnlimitedLicenseAsync(CancellationToken cancellationToken)
 	{
-		LicenseSnapshot? license = _licenseReader.TryRead();
+		LicenseSnapshot? license = _licenseReader.Evaluate();
 		
 		ServerUser[] users = await _userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false}, cancellationToken).ConfigureAwait(false);
-		return users.Length < (license?.Limits.UserLimit ?? 1);
+		return users.Length < (license?.Quota.SeatCount ?? 1);
 	}
 
 	public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -48,17 +34,4 @@ public partial class UserService : IUserService
 		return await _userDatabase.SaveAsync(userToLock, cancellationToken).ConfigureAwait(false);
 	}
 
-	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-	{
-		using Profiler profiler = Profiler.Task("UserService.RemoveAllDeletedUserReferences");
-		
-		ServerUser[] userServerUsers = await _userDatabase
-			.GetAsync(UserDatabaseQuery.All with {IncludeMarkedAsDeleted = true}, cancellationToken)
-			.ConfigureAwait(false);
-
-		foreach (ServerUser? serverUser in userServerUsers.Where(a => a.Deleted))
-		{
-			await RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
-		}
-	}
 }

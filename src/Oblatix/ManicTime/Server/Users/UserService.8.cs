@@ -29,7 +29,7 @@ public partial class UserService : IUserService
                     : null;
                 if (windowsUser != null)
                 {
-                    activeUser = duplicates.SingleOrDefault(x => x.UserKey == windowsUser.Sid)
+                    activeUser = duplicates.SingleOrDefault(x => x.UserKey == windowsUser.UserKey)
                                  ?? duplicates[0];
                 }
                 else

@@ -4,12 +4,7 @@ using System.Reactive.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Autofac;
-using Oblatix.ManicTime.Server.Data;
-using Oblatix.ManicTime.Server.Logging;
-using Oblatix.ManicTime.SettingsBase;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Api.Settings;
-using Oblatix.ManicTime.Shared.Asynchronous;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -25,7 +20,7 @@ public partial class UserService : IUserService
         // SingleOrDefault throws if more than one user matches the id, and yields null when none
         // do.
         ServerUser? user = (await _userDatabase.GetAsync(
-                Shared.Users.UserDatabaseQuery.All.WithUserId(userId),
+                Shared.Users.UserDatabaseQuery.All.WithUserIds(userId),
                 cancellationToken)
             .ConfigureAwait(false))
             .SingleOrDefault();
@@ -136,22 +131,4 @@ public partial class UserService : IUserService
         }
     }
 
-    private async Task UpdateUserDetailsFromActiveDirectoryAsync(
-        ServerUser user,
-        CancellationToken cancellationToken)
-    {
-        using var profilerTask = Profiler.Task();
-
-        var windowsUser = new WindowsUser(user.Username);
-        UserDetails details = await GetUserDetailsAsync(windowsUser, cancellationToken);
-
-        // A blank directory name falls back to the user name, and a blank e-mail then falls back
-        // to that resulting full name.
-        string updatedFullName = details.FullName.Or(details.Username);
-        string updatedEmail = details.Email.Or(updatedFullName);
-        await _userDatabase.SaveAsync(
-            user.UpdateNamesFromActiveDirectory(updatedFullName, updatedEmail),
-            cancellationToken)
-            .ConfigureAwait(false);
-    }
 }

@@ -1,7 +1,4 @@
 using Microsoft.Data.SqlClient;
-using Oblatix.ManicTime.Server.Databases;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.AccumulatedLeaves;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Service;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
@@ -17,9 +14,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Hours;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Tenants;
 
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -62,7 +57,8 @@ public partial class UserService : IUserService
           // deleted even if cancellation is requested.
           await _annualLeaveDatabase.DeleteAsync(annualLeave.Id, CancellationToken.None).ConfigureAwait(false);
         }
-        if (!_multitenancySettings.Enabled)
+        // Under multitenancy the user is the whole tenant, so the tenant's data goes with it.
+        if (_multitenancySettings.Enabled)
         {
           // Eemaldab kõik puhkusetüübid.
           await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);

@@ -24,7 +24,7 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General.Models;
 using Oblatix.ManicTime.Server.Helpers;
-using Oblatix.ManicTime.Server.Licenses;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Infra;
 using Mjml.Net;
@@ -82,7 +82,9 @@ public partial class UserService : IUserService
         TagCombinationListDatabase tagCombinationListDatabase,
         AnnualLeaveDatabase annualLeaveDatabase,
         AssignmentUpdaterFactory assignmentUpdaterFactory,
-        TimeProvider timeProvider
+        TimeProvider timeProvider,
+        ITimelineRepository timelineRepository,
+        CustomWorkTimeSettingsService customWorkTimeSettingsService
     )
     {
         _userDatabase = userDatabase;
@@ -104,6 +106,8 @@ public partial class UserService : IUserService
         _annualLeaveDatabase = annualLeaveDatabase;
         _assignmentUpdaterFactory = assignmentUpdaterFactory;
         _timeProvider = timeProvider;
+        _timelineRepository = timelineRepository;
+        _customWorkTimeSettingsService = customWorkTimeSettingsService;
 
         // Taken from the service provider instead of the constructor parameters, so it is resolved
         // while this service is being built.
@@ -415,9 +419,7 @@ public partial class UserService : IUserService
             return null;
         }
 
-        // These changes are made before anything is stored, so the caller's userSource keeps the
-        // new UserId even if a later step throws.
-        userSource.UserId = user.UserId;
+        // The old user's GUID is changed in memory before anything is stored.
         user.UserGuid = userSourceUserGuid.Value;
 
         await _logger.LogWarningInBothPiiAndNonPiiModeAsync(
@@ -448,6 +450,9 @@ public partial class UserService : IUserService
         var userCreateAnguUpdateResult =
             await _userDatabase.AddOrUpdateBatchAsync(userWithNewGuid, cancellationToken);
 
+        // The source is now the new record's, so its timelines move there from the old user.
+        userSource.UserId = userCreateAnguUpdateResult.Entity.UserId;
+
         // Runs inside the old user's context scope, with the new entity's UserId as the target of
         // the timeline sync.
         await _userContextScopeFactory.UserContextScopeAsync(user.UserId, cancellationToken, async delegate
@@ -464,70 +469,6 @@ public partial class UserService : IUserService
         var user = await _userDatabase.FindAsync(userSource, cancellationToken);
 
         return user ?? await FindMatchingUserAnotherGuid(userSource, cancellationToken);
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        try
-        {
-            var serverUser = manicTimeUser.ToUserCreateAndUpdateRequest();
-
-            return await _userDatabase.CreateAsync(serverUser, cancellationToken);
-        }
-        catch (Exception exception)
-        {
-            _logger.LogError(exception, "Error occurred while creating a user!");
-            throw;
-        }
-    }
-
-    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        var serverUser = await GetAsync(user, cancellationToken);
-
-        if (serverUser == null)
-        {
-            return null;
-        }
-
-        await _userDatabase.UnlockUserAsync(serverUser.Id, cancellationToken);
-
-        // Only the returned copy is updated to match the stored change. The stored unlock state is
-        // whatever UnlockUserAsync wrote.
-        serverUser.UnlockTime = null;
-
-        return serverUser;
-    }
-
-    public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        var serverUser = await GetAsync(user, cancellationToken);
-
-        if (serverUser == null)
-        {
-            return null;
-        }
-
-        await _userDatabase.LockUserAsync(serverUser.Id, cancellationToken);
-        // The lock time on the returned copy is taken here and may differ slightly from the time
-        // stored by LockUserAsync.
-        serverUser.LockTime = DateTime.UtcNow;
-
-        return serverUser;
-    }
-
-    public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId,
-        CancellationToken cancellationToken = default)
-    {
-        // The in-memory copy and the stored value are set to the same primaryTeamId. A null id
-        // clears the primary team.
-        var serverUser = await _userDatabase.FindByIdAsync(userId, cancellationToken);
-
-        serverUser.PrimaryTeamId = primaryTeamId;
-
-        await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-
-        return serverUser;
     }
 
     public async Task<ServerUser?> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
@@ -548,6 +489,11 @@ public partial class UserService : IUserService
         var resetToken = _tokenGenerator.GenerateToken(serverUser.Id,
             serverUser.PasswordResetStateId,
             TimeSpan.FromDays(7));
+
+        // The token is kept with the user, encrypted, as the reset secret: ResetPasswordAsync accepts
+        // it, and the sweep of expired resets clears it.
+        serverUser = await _userDatabase.SaveAsync(
+            serverUser.ForgetPassword(TripleDesHelper.Encrypt(resetToken), _timeProvider.GetLocalNow().DateTime), cancellationToken);
 
         var user = new MailTemplateDataUser
         {
@@ -584,7 +530,7 @@ public partial class UserService : IUserService
         var parameters = new Dictionary<string, object?>
         {
             {"ManicTimeServerVersion", ApplicationVersion.Current.SoftwareVersion},
-            {"LicensedTo", _licenseReader.LicenseInformation.LicensedTo},
+            {"LicensedTo", _licenseReader.Evaluate()?.LicenseKey.Name},
             {"Values", templateValues},
             {"Link", link},
             {
@@ -594,7 +540,7 @@ public partial class UserService : IUserService
                     : "ManicTime Server"
             },
             {"Configuration", _globalAppSettings.Server.HelpAndSupport},
-            {"CommonTemplateVariables", new Templates.Models.CommonTemplateVariables(_licenseReader.LicenseInformation.LicensedTo, CrossPlatformConstants.SoftwareSiteUrl)}
+            {"CommonTemplateVariables", new Templates.Models.CommonTemplateVariables(_licenseReader.Evaluate()?.LicenseKey.Name, CrossPlatformConstants.SoftwareSiteUrl)}
         };
         
         // Razor markup inside MJML. The @Model members used here must match the keys in

@@ -22,6 +22,8 @@ public class WindowsUser : IUserSource
 
     public string UserKey { get; }
     public string Username { get; }
+    public int UserId { get; set; }
+    public UserModifiableFields UserModifiableFields { get; } = new();
 
     public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<UserDetails?>>? getUserDetailsBySidAsync = null)
     {

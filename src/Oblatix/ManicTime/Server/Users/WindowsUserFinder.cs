@@ -2,6 +2,8 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Windows;
 using System.Security.Principal;
 using System.DirectoryServices.AccountManagement;
+using System.DirectoryServices;
+using System.DirectoryServices.ActiveDirectory;
 using System.Runtime.Versioning;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Helpers;
@@ -10,6 +12,40 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public class WindowsUserFinder : IWindowsUserFinder
 {
+    /// <summary>A searcher of the machine's domain, or null where the domain cannot be reached.</summary>
+    [SupportedOSPlatform("windows")]
+    public DirectorySearcher? GetDirectorySearcher()
+    {
+        try
+        {
+            return new DirectorySearcher(Domain.GetComputerDomain().GetDirectoryEntry(), "(&(objectCategory=person)(objectClass=user))");
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+            return null;
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    public async Task<ActiveDirectoryUser?> FindAsync(DirectorySearcher directorySearcher, ServerUser user, CancellationToken cancellationToken) =>
+        (await FindAllUsersAsync(directorySearcher, cancellationToken)).FirstOrDefault(a => a.UserKey == user.UserKey);
+
+    [SupportedOSPlatform("windows")]
+    public Task<ActiveDirectoryUser[]> FindAllUsersAsync(DirectorySearcher directorySearcher, CancellationToken cancellationToken) =>
+        Task.Run(() =>
+        {
+            using var results = directorySearcher.FindAll();
+            return results.Cast<SearchResult>()
+                .Select(a => a.GetDirectoryEntry())
+                .Select(a => new ActiveDirectoryUser(
+                    new SecurityIdentifier((byte[])a.Properties["objectSid"].Value!, 0).ToString(),
+                    (string)a.Properties["sAMAccountName"].Value!,
+                    a.Properties["displayName"].Value as string ?? "",
+                    a.Properties["mail"].Value as string))
+                .ToArray();
+        }, cancellationToken);
+
     [SupportedOSPlatform("windows")]
     public WindowsUser? Find(string username)
     {

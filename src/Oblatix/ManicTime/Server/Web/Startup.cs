@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.Infra;
 
 namespace Oblatix.ManicTime.Server.Web;
 
@@ -35,6 +36,15 @@ public class Startup(IContainer container, IConfiguration configuration)
     public void Configure(IApplicationBuilder app)
     {
         app.UseRouting();
+        // Each request is one flow of the ambient transaction; what it leaves uncommitted is undone.
+        app.Use(async (context, next) =>
+        {
+            using (TransactionContext.Begin())
+            {
+                await next(context);
+                await TransactionContext.CommitAsync();
+            }
+        });
         app.UseMiddleware<RopcgResponseMiddleware>();
         app.UseAuthentication();
         app.UseUi();

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Oblatix.ManicTime.Shared.Storage;
 
@@ -31,10 +32,29 @@ public class GlobalAppSettings
             .AddCommandLine(commandLine)
             .Build());
 
+    private static readonly AsyncLocal<SettingsScope?> s_currentScope = new();
+
+    /// <summary>The settings scope of the user the current flow acts for, if any.</summary>
+    public static SettingsScope? CurrentScope
+    {
+        get => s_currentScope.Value;
+        set => s_currentScope.Value = value;
+    }
+
+    public ServerSettings Server => new(GetSnapshot().Get<HelpAndSupport?>("HelpAndSupport") ?? new HelpAndSupport());
+
     public IGlobalAppSettingsSnapshot GetSnapshot() => new GlobalAppSettingsSnapshot(Configuration, ReadStored(GlobalScope));
 
     public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult<IGlobalAppSettingsUpdater>(new GlobalAppSettingsUpdater(this, GlobalScope));
+
+    /// <summary>The updater of the current user's scope (the global one when no user is set).</summary>
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken) =>
+        Task.FromResult<IGlobalAppSettingsUpdater>(new GlobalAppSettingsUpdater(this, CurrentScope?.ToString() ?? GlobalScope));
+
+    /// <summary>The updater of the most specific of the scopes.</summary>
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, object? options, CancellationToken cancellationToken) =>
+        Task.FromResult<IGlobalAppSettingsUpdater>(new GlobalAppSettingsUpdater(this, scopes.Last().ToString()));
 
     internal Dictionary<string, string> ReadStored(string scope) =>
         Store?.Get<Dictionary<string, string>>(SettingsTable, scope) ?? new Dictionary<string, string>();
@@ -68,6 +88,29 @@ public interface IGlobalAppSettingsUpdater : IDisposable
     void Delete(string key);
     IEnumerable<string> GetAllRootKeys();
     Task CommitAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Drops the user's e-mail report subscriptions and the ones that have expired.</summary>
+    void CollectUserEmailReportGarbage(int userId, ILogger logger, TimeProvider timeProvider);
+}
+
+public record EmailReportSubscription(int UserId, string ReportName, DateTime? ExpiresOn);
+
+public record ServerSettings(HelpAndSupport HelpAndSupport);
+
+/// <summary>The help-and-support block of the mails ("HelpAndSupport" setting).</summary>
+public class HelpAndSupport
+{
+    public string? LogoUrl { get; set; }
+    public string? SupportPhoneNumber { get; set; }
+    public string? SupportWebsite { get; set; }
+    public string? SupportEmail { get; set; }
+
+    public bool IsLogoUrlFound() => !string.IsNullOrEmpty(LogoUrl);
+
+    public bool CanShowContactInformation() =>
+        !string.IsNullOrEmpty(SupportPhoneNumber) || !string.IsNullOrEmpty(SupportWebsite) || !string.IsNullOrEmpty(SupportEmail);
+
+    public bool IsConfigurationValid() => IsLogoUrlFound() || CanShowContactInformation();
 }
 
 internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
@@ -97,6 +140,16 @@ internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
         return Task.CompletedTask;
     }
 
+    public void CollectUserEmailReportGarbage(int userId, ILogger logger, TimeProvider timeProvider)
+    {
+        var now = timeProvider.GetUtcNow().UtcDateTime;
+        var subscriptions = Get<List<EmailReportSubscription>>("EmailReports");
+        if (subscriptions == null) return;
+        var removed = subscriptions.RemoveAll(a => a.UserId == userId || a.ExpiresOn < now);
+        Set("EmailReports", subscriptions);
+        logger.LogInformation("Removed {Count} e-mail report subscriptions", removed);
+    }
+
     public void Dispose()
     {
     }
@@ -111,4 +164,6 @@ public static class GlobalAppSettingsSnapshotExtensions
     public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<DateTime?>("MinActivityDate");
 
     public static string Url(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("Url");
+
+    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("MultitenancyEnabled");
 }

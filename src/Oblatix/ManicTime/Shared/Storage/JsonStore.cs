@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
+using Oblatix.ManicTime.Shared.Infra;
 
 namespace Oblatix.ManicTime.Shared.Storage;
 
@@ -68,7 +69,7 @@ public class JsonStore
     }
 
     private void Write(string table, string sql, params (string Name, object Value)[] parameters) =>
-        Execute(command =>
+        Execute(write: true, command =>
         {
             Prepare(command, table, sql, parameters);
             command.ExecuteNonQuery();
@@ -76,7 +77,8 @@ public class JsonStore
 
     private void Prepare(SqliteCommand command, string table, string sql, (string Name, object Value)[] parameters)
     {
-        if (_createdTables.TryAdd(table, true))
+        // A table created inside a transaction that is rolled back is gone again.
+        if (command.Transaction != null || _createdTables.TryAdd(table, true))
         {
             command.CommandText = $"CREATE TABLE IF NOT EXISTS \"{table}\" (id TEXT PRIMARY KEY, json TEXT NOT NULL)";
             command.ExecuteNonQuery();
@@ -87,8 +89,20 @@ public class JsonStore
             command.Parameters.AddWithValue(name, value);
     }
 
-    private void Execute(Action<SqliteCommand> action)
+    private void Execute(Action<SqliteCommand> action) => Execute(write: false, action);
+
+    /// <summary>Inside a transaction scope, through its transaction from the first write on.</summary>
+    private void Execute(bool write, Action<SqliteCommand> action)
     {
+        var transaction = TransactionContext.Current;
+        if (write) transaction?.BeginWrite(_connectionString);
+        if (transaction?.Transaction != null)
+        {
+            using var transactionCommand = transaction.Connection!.CreateCommand();
+            transactionCommand.Transaction = transaction.Transaction;
+            action(transactionCommand);
+            return;
+        }
         using var connection = new SqliteConnection(_connectionString);
         connection.Open();
         using var command = connection.CreateCommand();

@@ -6,9 +6,28 @@ public interface IUserDatabase
 
     Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken);
 
+    Task<ServerUser[]> GetAllAsync(ServerUserFilter filter, CancellationToken cancellationToken);
+
     Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
 
+    /// <summary>The source's user: same type and key, and the source's GUID when it has one.</summary>
+    Task<ServerUser?> FindAsync(IUserSource userSource, CancellationToken cancellationToken);
+
+    /// <summary>A user with the source's type and key but another GUID.</summary>
+    Task<ServerUser?> FindAnotherAsync(IUserSource userSource, CancellationToken cancellationToken);
+
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
+
+    /// <summary>Updates the user with the request's GUID, or adds one when there is none.</summary>
+    Task<UserCreateAndUpdateResult> AddOrUpdateBatchAsync(UserLoginCreateAndUpdateRequest request, CancellationToken cancellationToken);
+
+    Task UpdateFromActiveDirectoryAsync(ActiveDirectoryUser directoryUser, CancellationToken cancellationToken);
+
+    void SetUserDisplayName(int userId, string displayName);
+
+    void SetUserEmail(int userId, string email);
+
+    void SetUserEmail2(int userId, string email);
 
     Task DeleteAsync(int userId, CancellationToken cancellationToken);
 }

@@ -1,0 +1,61 @@
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Runtime.Versioning;
+using Oblatix.ManicTime.Server.Helpers;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+/// <summary>The members that the other parts of the user service call and none of them declares.</summary>
+public partial class UserService
+{
+    private readonly CustomWorkTimeSettingsService _customWorkTimeSettingsService;
+
+    /// <summary>The user database under the name the Active Directory update uses.</summary>
+    private IUserDatabase Mtdb => _userDatabase;
+
+    private ScriptRunnerSettings ScriptRunner => new(_globalAppSettings);
+
+    private static GetOrCreateUserResult Success(ServerUser? user) => new(user);
+
+    private static GetOrCreateUserResult FailedWithError(ProMTException exception) => new(null, status: ResultStatus.Failed, exception: exception);
+
+    /// <summary>Runs the change, trying up to three times.</summary>
+    private async Task SaveChangesWithRetryAsync(Action change, CancellationToken cancellationToken)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                change();
+                return;
+            }
+            catch (Exception) when (attempt < 3)
+            {
+                await Task.Delay(TimeSpan.FromMilliseconds(100 * attempt), cancellationToken);
+            }
+        }
+    }
+
+    private string ConstructDisplayNameFromUserDetails(string username, string? firstName, string? lastName) =>
+        string.IsNullOrWhiteSpace(firstName + lastName) ? username : $"{firstName} {lastName}".Trim();
+
+    /// <summary>The directory entry's "mail" attribute.</summary>
+    [SupportedOSPlatform("windows")]
+    private string GetEmailAddressFromUserPrincipal(UserPrincipal userPrincipal, string scheme) =>
+        userPrincipal.GetUnderlyingObject() is DirectoryEntry entry && entry.Path.StartsWith(scheme, StringComparison.OrdinalIgnoreCase)
+            ? entry.Properties["mail"].Value as string ?? ""
+            : "";
+
+    /// <summary>The account name at the principal's domain.</summary>
+    [SupportedOSPlatform("windows")]
+    private string ConstructMailFromUserPrinicipal(UserPrincipal userPrincipal, string scheme) =>
+        string.IsNullOrEmpty(userPrincipal.SamAccountName) ? "" : userPrincipal.SamAccountName + "@" + userPrincipal.Context.Name;
+}
+
+/// <summary>Whether the Skype integration (setting SkypeIntegration) is configured.</summary>
+public class ScriptRunnerSettings(GlobalAppSettings settings)
+{
+    public bool HasConfiguredSkypeIntegration => settings.GetSnapshot().Get<bool>("SkypeIntegration");
+}

@@ -1,0 +1,22 @@
+namespace Oblatix.ManicTime.Shared.AsyncHelpers;
+
+/// <summary>Runs the delegates one at a time.</summary>
+public class AsyncLockWithKey(bool singleLock)
+{
+    private readonly SemaphoreSlim _semaphore = new(1, 1);
+
+    public bool SingleLock { get; } = singleLock;
+
+    public async Task<T> ExecuteAsync<T>(Func<Task<T>> action, CancellationToken cancellationToken)
+    {
+        await _semaphore.WaitAsync(cancellationToken);
+        try
+        {
+            return await action();
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
+    }
+}
