@@ -33,7 +33,7 @@ internal class LicenseStatusProvider
             return LicenseSnapshot.None;
 
         // Only encrypted tokens reach here, so name and edition come from a "name:edition" value.
-        var license = _decrypter.Decrypt(licenseToken.Name, licenseToken.Edition);
+        var license = _decrypter.GetLicenseStatus(licenseToken.Name, licenseToken.Edition);
         if (license is null)
             return null;
 

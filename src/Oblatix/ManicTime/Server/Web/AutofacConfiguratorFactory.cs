@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -47,6 +48,9 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
 
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterActiveDirectory();
+        builder.RegisterModule<LicensingModule>();
+        builder.RegisterType<LicenseStatusProvider>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().SingleInstance();
         builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         builder.RegisterType<UserContextAccessor>().AsSelf().As<IAuthorizationTokenAccessor>().As<IUserAccessor>().As<IUserContextScopeFactory>().SingleInstance();
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();

@@ -33,6 +33,9 @@ public class GlobalAppSettings
 
     public IGlobalAppSettingsSnapshot GetSnapshot() => new GlobalAppSettingsSnapshot(Configuration, ReadStored(GlobalScope));
 
+    /// <summary>The global scope's snapshot, the same as GetSnapshot; the callers pass (null, false) and the arguments change nothing.</summary>
+    public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope(object? ignored, bool ignoredFlag) => GetSnapshot();
+
     public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult<IGlobalAppSettingsUpdater>(new GlobalAppSettingsUpdater(this, GlobalScope));
 

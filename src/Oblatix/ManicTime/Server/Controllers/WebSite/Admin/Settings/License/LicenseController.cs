@@ -36,7 +36,7 @@ public class LicenseController : Controller
             return null;
 
         // A trial reports only its type and seat count; the name, key and dates are left null.
-        if (license.LicenseKey.Kind == LicenseType.Trial)
+        if (license.LicenseKey.Kind == LicenseType.None)
             return new LicenseViewModel
             {
                 LicenseType = "trial",
@@ -69,7 +69,7 @@ public class LicenseController : Controller
         try
         {
             // Name and key are trimmed, so spaces left over from pasting do not cause a mismatch.
-            var result = _licenseDataProvider.IsValidLicenseKey(licenseName?.Trim(), licenseKey?.Trim());
+            var result = _licenseDataProvider.GetLicenseStatus(licenseName?.Trim(), licenseKey?.Trim());
 
             // A null result means the key is invalid. When IsEnabled is true, the result is
             // reported as Expired.
