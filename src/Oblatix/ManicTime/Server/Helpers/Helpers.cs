@@ -37,14 +37,14 @@ public class ApplicationVersion
 /// <summary>Renders a mail: Razor (RazorLight) over the parameters, then MJML to HTML.</summary>
 public static class RazorTemplateRendererHelper
 {
-    private static readonly RazorLightEngine s_engine = new RazorLightEngineBuilder().UseNoProject().UseMemoryCachingProvider().Build();
+    private static readonly RazorLightEngine s_engine = new RazorLightEngineBuilder().SetOperatingAssembly(typeof(RazorTemplateRendererHelper).Assembly).UseNoProject().UseMemoryCachingProvider().Build();
     private static readonly MjmlRenderer s_mjml = new();
 
     public static MimeMessage CreateMessageWithTemplates(string template, string subject, string? to, string templateFolder, Dictionary<string, object?> parameters)
     {
         IDictionary<string, object?> model = new ExpandoObject();
-        foreach (var (key, value) in parameters)
-            model[key] = value;
+        foreach (var (name, value) in parameters)
+            model[name] = value;
         var key = templateFolder + "/" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(template)));
         var mjml = s_engine.CompileRenderStringAsync(key, template, (ExpandoObject)model).GetAwaiter().GetResult();
         var html = s_mjml.Render(mjml, new MjmlOptions { Beautify = false }).Html;
