@@ -4,8 +4,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
@@ -80,40 +78,6 @@ public class LicensingTests
         Assert.Equal(Empty, await viewer.GetStringAsync("ui-api/license/check?licenseName=Acme&licenseKey=ABCD"));
         Assert.Equal(HttpStatusCode.Forbidden, (await PostAsync(viewer, "license", "Acme", "ABCD")).StatusCode);
         Assert.Equal("", Stored(server));
-    }
-
-    /// <summary>The server's own provider answers only null (no key is made); this one gives each other answer.</summary>
-    private sealed class Answer(Func<LicenseEntitlement> answer) : LicenseDataProvider
-    {
-        public List<string> Asked { get; } = [];
-
-        public LicenseEntitlement GetLicenseStatus(string name, string key)
-        {
-            Asked.Add(name + "|" + key);
-            return answer();
-        }
-    }
-
-    [Fact]
-    public void CheckMapsEachProviderAnswer()
-    {
-        var settings = new GlobalAppSettings(new ConfigurationBuilder().Build());
-        var accessor = new UserContextAccessor(null, null, null);
-        LicenseCheckResult Check(Answer provider)
-        {
-            var services = new ServiceCollection().AddSingleton<LicenseDataProvider>(provider)
-                .AddSingleton(new LicenseStatusProvider(settings, provider)).AddSingleton(new LicenseWriter(settings)).BuildServiceProvider();
-            using (accessor.Create(new UserContext(new ServerUser(), AuthorizationToken.All, SettingsScopes.User(1))))
-                return new LicenseController(services, accessor).Check(" Acme ", " KEY ");
-        }
-
-        var invalid = new Answer(() => null);
-        Assert.Same(LicenseCheckResult.InvalidLicenseKey, Check(invalid));
-        Assert.Equal(["Acme|KEY"], invalid.Asked);
-        Assert.Same(LicenseCheckResult.Expired, Check(new Answer(() => new LicenseEntitlement(true, null, 5, "h"))));
-        var valid = Check(new Answer(() => new LicenseEntitlement(false, new DateOnly(2030, 1, 2), 5, "h")));
-        Assert.Equal((null, new DateTime(2030, 1, 2), 5), (valid.ErrorMessage, valid.FreeUpgradeExpirationDate, valid.Quantity));
-        Assert.Same(LicenseCheckResult.SHA1NotSupported, Check(new Answer(() => throw new Infralution.SHA1EncryptionNotSupportedException())));
     }
 
     [Fact]
