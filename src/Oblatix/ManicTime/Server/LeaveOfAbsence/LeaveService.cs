@@ -3,7 +3,7 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
 
-public class Leave
+public class Leave : IStoredRecord
 {
     public int Id { get; set; }
     public int UserId { get; set; }
@@ -17,61 +17,33 @@ public class Leave
 }
 
 /// <summary>The users' leaves of absence.</summary>
-public class LeaveService(JsonStore store, IUserDatabase userDatabase)
+public class LeaveService(JsonStore store, IUserDatabase userDatabase) : RecordDatabase<Leave>(store, "Leaves")
 {
-    private const string Table = "Leaves";
-
-    public Task<Leave[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(store.GetAll<Leave>(Table).ToArray());
-
     public Task LeaveAsync(int userId, DateTime start, DateTime end, int? leaveTypeId, string? note, int? approverId, double? hours, bool approved,
-        CancellationToken cancellationToken)
-    {
-        store.Insert(Table, id => new Leave
+        CancellationToken cancellationToken) =>
+        SaveAsync(new Leave
         {
-            Id = id, UserId = userId, Start = start, End = end, LeaveTypeId = leaveTypeId, Note = note, ApproverId = approverId, Hours = hours, Approved = approved,
-        });
-        return Task.CompletedTask;
-    }
+            UserId = userId, Start = start, End = end, LeaveTypeId = leaveTypeId, Note = note, ApproverId = approverId, Hours = hours, Approved = approved,
+        }, cancellationToken);
 
-    public Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken)
-    {
-        foreach (var leave in store.GetAll<Leave>(Table).Where(a => a.UserId == userId))
-            store.Delete(Table, leave.Id.ToString());
-        return Task.CompletedTask;
-    }
+    public Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken) => DeleteWhereAsync(a => a.UserId == userId);
 
     /// <summary>Drops the leaves of users that are marked deleted or no longer exist.</summary>
     public async Task RemoveAssignmentsForDeletedUsersAsync(CancellationToken cancellationToken)
     {
         var liveUserIds = (await userDatabase.GetAllUsersAsync(cancellationToken)).Where(a => !a.Deleted).Select(a => a.UserId).ToHashSet();
-        foreach (var leave in store.GetAll<Leave>(Table).Where(a => !liveUserIds.Contains(a.UserId)))
-            store.Delete(Table, leave.Id.ToString());
+        await DeleteWhereAsync(a => !liveUserIds.Contains(a.UserId));
     }
 }
 
-public class LeaveType
+public class LeaveType : IStoredRecord
 {
     public int Id { get; set; }
     public string Name { get; set; } = "";
 }
 
-public class LeaveTypeDatabase(JsonStore store)
+public class LeaveTypeDatabase(JsonStore store) : RecordDatabase<LeaveType>(store, "LeaveTypes")
 {
-    private const string Table = "LeaveTypes";
-
-    public Task<LeaveType[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(store.GetAll<LeaveType>(Table).ToArray());
-
-    public Task SaveAsync(LeaveType leaveType, CancellationToken cancellationToken)
-    {
-        store.Insert(Table, id => { leaveType.Id = id; return leaveType; });
-        return Task.CompletedTask;
-    }
-
     /// <summary>Deletes every leave type of the tenant (of the server, without multitenancy).</summary>
-    public Task DeleteAllForTenantAsync(CancellationToken cancellationToken)
-    {
-        foreach (var leaveType in store.GetAll<LeaveType>(Table))
-            store.Delete(Table, leaveType.Id.ToString());
-        return Task.CompletedTask;
-    }
+    public Task DeleteAllForTenantAsync(CancellationToken cancellationToken) => DeleteWhereAsync(_ => true);
 }

@@ -41,6 +41,8 @@ public class Startup(IContainer container, IConfiguration configuration)
         {
             using (TransactionContext.Begin())
             {
+                // Committed before the answer leaves, so that the client's next request sees the writes.
+                context.Response.OnStarting(() => TransactionContext.CommitAsync());
                 await next(context);
                 await TransactionContext.CommitAsync();
             }

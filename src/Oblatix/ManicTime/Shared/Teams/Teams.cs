@@ -11,7 +11,7 @@ public class TeamMember
     public Operation[] Operations { get; set; } = [];
 }
 
-public class Team
+public class Team : IStoredRecord
 {
     public int Id { get; set; }
     public string Name { get; set; } = "";
@@ -20,16 +20,4 @@ public class Team
     public Team RemoveMember(int userId) => new() { Id = Id, Name = Name, Members = Members.Where(a => a.User.UserId != userId).ToArray() };
 }
 
-public class TeamDatabase(JsonStore store)
-{
-    private const string Table = "Teams";
-
-    public Task<Team[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(store.GetAll<Team>(Table).ToArray());
-
-    public Task SaveAsync(Team team, CancellationToken cancellationToken)
-    {
-        if (team.Id == 0) store.Insert(Table, id => { team.Id = id; return team; });
-        else store.Put(Table, team.Id.ToString(), team);
-        return Task.CompletedTask;
-    }
-}
+public class TeamDatabase(JsonStore store) : RecordDatabase<Team>(store, "Teams");

@@ -4,7 +4,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 
 /// <summary>The leave a user is allowed in a year.</summary>
-public class AnnualLeave
+public class AnnualLeave : IStoredRecord
 {
     public int Id { get; set; }
     public ServerUser User { get; set; } = null!;
@@ -12,21 +12,4 @@ public class AnnualLeave
     public double Days { get; set; }
 }
 
-public class AnnualLeaveDatabase(JsonStore store)
-{
-    private const string Table = "AnnualLeaves";
-
-    public Task<AnnualLeave[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(store.GetAll<AnnualLeave>(Table).ToArray());
-
-    public Task SaveAsync(AnnualLeave annualLeave, CancellationToken cancellationToken)
-    {
-        store.Insert(Table, id => { annualLeave.Id = id; return annualLeave; });
-        return Task.CompletedTask;
-    }
-
-    public Task DeleteAsync(int id, CancellationToken cancellationToken)
-    {
-        store.Delete(Table, id.ToString());
-        return Task.CompletedTask;
-    }
-}
+public class AnnualLeaveDatabase(JsonStore store) : RecordDatabase<AnnualLeave>(store, "AnnualLeaves");

@@ -4,7 +4,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Security.ServerRoles;
 
 /// <summary>A server role grants its operations to its users.</summary>
-public class ServerRole
+public class ServerRole : IStoredRecord
 {
     public int Id { get; set; }
     public string Name { get; set; } = "";
@@ -12,20 +12,8 @@ public class ServerRole
     public int[] UserIds { get; set; } = [];
 }
 
-public class ServerRoleDatabase(JsonStore store, IUserDatabase userDatabase)
+public class ServerRoleDatabase(JsonStore store, IUserDatabase userDatabase) : RecordDatabase<ServerRole>(store, "ServerRoles")
 {
-    private const string Table = "ServerRoles";
-
-    public Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken) =>
-        Task.FromResult(store.GetAll<ServerRole>(Table).ToArray());
-
-    public Task<ServerRole> SaveAsync(ServerRole role, CancellationToken cancellationToken)
-    {
-        if (role.Id == 0)
-            return Task.FromResult(store.Insert(Table, id => { role.Id = id; return role; }));
-        store.Put(Table, role.Id.ToString(), role);
-        return Task.FromResult(role);
-    }
 
     public Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken) => RemoveUsersAsync(a => a == userId);
 
@@ -36,13 +24,12 @@ public class ServerRoleDatabase(JsonStore store, IUserDatabase userDatabase)
         await RemoveUsersAsync(a => !liveUserIds.Contains(a));
     }
 
-    private Task RemoveUsersAsync(Func<int, bool> remove)
+    private async Task RemoveUsersAsync(Func<int, bool> remove)
     {
-        foreach (var role in store.GetAll<ServerRole>(Table).Where(a => a.UserIds.Any(remove)))
+        foreach (var role in (await GetAllAsync(CancellationToken.None)).Where(a => a.UserIds.Any(remove)))
         {
             role.UserIds = role.UserIds.Where(a => !remove(a)).ToArray();
-            store.Put(Table, role.Id.ToString(), role);
+            await SaveAsync(role, CancellationToken.None);
         }
-        return Task.CompletedTask;
     }
 }
