@@ -17,7 +17,7 @@ public class CustomWorkTimeSettingsService(JsonStore store)
 {
     private const string Table = "CustomWorkTimes";
 
-    public Task<CustomWorkTimeEntry[]> GetCustomWorkTimeSettingsAsync(List<(int UserId, ServerUser? User)> users, CancellationToken cancellationToken) =>
+    public Task<CustomWorkTimeEntry[]> GetCustomWorkTimeSettingsAsync(List<(int UserId, ServerUser User)> users, CancellationToken cancellationToken) =>
         Task.FromResult(users
             .Select(a => (a.UserId, Settings: store.Get<CustomWorkTimeDays>(Table, a.UserId.ToString())))
             .Where(a => a.Settings != null)

@@ -48,17 +48,21 @@ public class JsonStore
     {
         lock (_insertLock)
         {
-            var id = 1 + Read<long>(table, "SELECT COALESCE(MAX(CAST(id AS INTEGER)), 0) FROM \"{0}\"").Single();
+            // Inside a transaction the id is read after the write lock is taken, so that no other
+            // transaction can take the same id.
+            var id = 1 + Read<long>(table, "SELECT COALESCE(MAX(CAST(id AS INTEGER)), 0) FROM \"{0}\"", write: true).Single();
             var value = create((int)id);
             Put(table, id.ToString(), value);
             return value;
         }
     }
 
-    private List<T> Read<T>(string table, string sql, params (string Name, object Value)[] parameters)
+    private List<T> Read<T>(string table, string sql, params (string Name, object Value)[] parameters) => Read<T>(table, sql, false, parameters);
+
+    private List<T> Read<T>(string table, string sql, bool write, params (string Name, object Value)[] parameters)
     {
         var result = new List<T>();
-        Execute(command =>
+        Execute(write, command =>
         {
             Prepare(command, table, sql, parameters);
             using var reader = command.ExecuteReader();
