@@ -33,5 +33,4 @@ public partial class UserService : IUserService
 		userToLock = userToLock.Lock(TripleDesHelper.Encrypt(mtUser.LockSecret));
 		return await _userDatabase.SaveAsync(userToLock, cancellationToken).ConfigureAwait(false);
 	}
-
 }
