@@ -31,7 +31,7 @@ public class LeaveService(JsonStore store, IUserDatabase userDatabase) : RecordD
     /// <summary>Drops the leaves of users that are marked deleted or no longer exist.</summary>
     public async Task RemoveAssignmentsForDeletedUsersAsync(CancellationToken cancellationToken)
     {
-        var liveUserIds = (await userDatabase.GetAllUsersAsync(cancellationToken)).Where(a => !a.Deleted).Select(a => a.UserId).ToHashSet();
+        var liveUserIds = await userDatabase.GetLiveUserIdsAsync(cancellationToken);
         await DeleteWhereAsync(a => !liveUserIds.Contains(a.UserId));
     }
 }

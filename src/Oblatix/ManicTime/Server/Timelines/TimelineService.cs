@@ -53,8 +53,7 @@ public class TimelineService(JsonStore store, IUserDatabase userDatabase) : ITim
 
     public async Task DeleteTimelinesOfDeletedUsersAsync(CancellationToken cancellationToken)
     {
-        var liveUserIds = (await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
-            .Where(a => !a.Deleted).Select(a => a.UserId).ToHashSet();
+        var liveUserIds = await userDatabase.GetLiveUserIdsAsync(cancellationToken).ConfigureAwait(false);
         foreach (var timeline in await GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
         {
             if (!liveUserIds.Contains(timeline.OwnerId))

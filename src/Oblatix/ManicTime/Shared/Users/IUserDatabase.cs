@@ -32,6 +32,13 @@ public interface IUserDatabase
     Task DeleteAsync(int userId, CancellationToken cancellationToken);
 }
 
+public static class UserDatabaseExtensions
+{
+    /// <summary>The ids of the users that exist and are not marked deleted.</summary>
+    public static async Task<HashSet<int>> GetLiveUserIdsAsync(this IUserDatabase userDatabase, CancellationToken cancellationToken) =>
+        (await userDatabase.GetAllUsersAsync(cancellationToken)).Where(a => !a.Deleted).Select(a => a.UserId).ToHashSet();
+}
+
 /// <summary>
 /// Which users to read. Archived and deleted users are left out unless the query includes them.
 /// </summary>

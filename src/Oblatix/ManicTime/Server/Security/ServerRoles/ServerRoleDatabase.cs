@@ -20,7 +20,7 @@ public class ServerRoleDatabase(JsonStore store, IUserDatabase userDatabase) : R
     /// <summary>Takes out of the roles the users that are marked deleted or no longer exist.</summary>
     public async Task RemoveAssignmentsForDeletedUsersAsync(CancellationToken cancellationToken)
     {
-        var liveUserIds = (await userDatabase.GetAllUsersAsync(cancellationToken)).Where(a => !a.Deleted).Select(a => a.UserId).ToHashSet();
+        var liveUserIds = await userDatabase.GetLiveUserIdsAsync(cancellationToken);
         await RemoveUsersAsync(a => !liveUserIds.Contains(a));
     }
 
