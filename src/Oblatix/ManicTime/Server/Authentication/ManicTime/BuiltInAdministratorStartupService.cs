@@ -17,19 +17,16 @@ public class BuiltInAdministratorStartupService(GlobalAppSettings settings, IUse
         var snapshot = settings.GetSnapshot();
         var username = snapshot.Get<string>("AdministratorUsername");
         var password = snapshot.Get<string>("AdministratorPassword");
-        var users = await userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = true, IncludeMarkedAsDeleted = true }, cancellationToken);
+        var users = await userDatabase.GetAllUsersAsync(cancellationToken);
         if (users.Any(a => a.IsBuiltIn) || string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             return;
-        await userDatabase.SaveAsync(new ServerUser
+        var source = new ManicTimeUser(username);
+        var administrator = ServerUser.CreateNew(source.UserType, source.UserKey, username, username, null);
+        await userDatabase.SaveAsync(administrator.With(a =>
         {
-            UserGuid = Guid.NewGuid(),
-            UserType = UserSignIn.UserType,
-            UserKey = username.ToLowerInvariant(),
-            Username = username,
-            DisplayName = username,
-            Password = passwordHasher.HashPassword(password),
-            IsBuiltIn = true,
-        }, cancellationToken);
+            a.Password = passwordHasher.HashPassword(password);
+            a.IsBuiltIn = true;
+        }), cancellationToken);
         ApplicationLog.WriteInfo("Created the built-in administrator '{0}'.", username);
     }
 

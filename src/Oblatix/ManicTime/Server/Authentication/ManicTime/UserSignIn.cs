@@ -9,13 +9,12 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 /// </summary>
 public class UserSignIn(IUserDatabase userDatabase, PasswordHasher passwordHasher)
 {
-    public const string UserType = "ManicTime";
-
     public async Task<ServerUser?> FindUserAsync(string? username, string? password, CancellationToken cancellationToken)
     {
         if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             return null;
-        var users = await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(UserType, username.ToLowerInvariant()), cancellationToken);
+        var source = new ManicTimeUser(username);
+        var users = await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(source.UserType, source.UserKey), cancellationToken);
         return users.SingleOrDefault(a =>
             a.LockSecret == null && !a.Deleted && !a.Deactivated && passwordHasher.VerifyPassword(a.Password, password));
     }
