@@ -53,9 +53,15 @@ public class UserContextAccessor(IHttpContextAccessor httpContextAccessor, IUser
 
     public async Task UserContextScopeAsync(int userId, CancellationToken cancellationToken, Func<Task> task)
     {
-        var user = (await userDatabase.GetUsersAsync(cancellationToken, userId)).Single();
-        using (Create(new UserContext(user, await CreateTokenAsync(user, cancellationToken), SettingsScopes.User(userId))))
+        using (Create(await LoadContextAsync(userId, cancellationToken) ?? throw new InvalidOperationException("No user " + userId + ".")))
             await task();
+    }
+
+    /// <summary>The user's context: the stored user, its token and its settings scope; null for an unknown id.</summary>
+    private async Task<UserContext?> LoadContextAsync(int userId, CancellationToken cancellationToken)
+    {
+        var user = (await userDatabase.GetUsersAsync(cancellationToken, userId)).SingleOrDefault();
+        return user == null ? null : new UserContext(user, await CreateTokenAsync(user, cancellationToken), SettingsScopes.User(userId));
     }
 
     public async Task<AuthorizationToken> CreateTokenAsync(ServerUser user, CancellationToken cancellationToken)
@@ -72,9 +78,7 @@ public class UserContextAccessor(IHttpContextAccessor httpContextAccessor, IUser
             return null;
         if (httpContext.Items[typeof(UserContext)] is UserContext cached)
             return cached;
-        var user = userDatabase.GetUsersAsync(CancellationToken.None, userId).GetAwaiter().GetResult().SingleOrDefault();
-        if (user == null) return null;
-        var context = new UserContext(user, CreateTokenAsync(user, CancellationToken.None).GetAwaiter().GetResult(), SettingsScopes.User(userId));
+        var context = LoadContextAsync(userId, CancellationToken.None).GetAwaiter().GetResult();
         httpContext.Items[typeof(UserContext)] = context;
         return context;
     }
