@@ -9,7 +9,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Notifications;
 
 /// <summary>A mail that was sent, or failed to be.</summary>
-public class NotificationRecord
+public class NotificationRecord : IStoredRecord
 {
     public int Id { get; set; }
     public string[] Recipients { get; set; } = [];
@@ -20,11 +20,8 @@ public class NotificationRecord
 
 /// <summary>Sends mails over SMTP (settings Mail:Host, Mail:Port, Mail:From) and keeps a record of each.</summary>
 public class NotificationService(JsonStore store, GlobalAppSettings settings, IUserDatabase userDatabase, ILogger<NotificationService> logger)
+    : RecordDatabase<NotificationRecord>(store, "Notifications")
 {
-    private const string Table = "Notifications";
-
-    public Task<NotificationRecord[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(store.GetAll<NotificationRecord>(Table).ToArray());
-
     public async Task SendAsync(MimeMessage[] messages, CancellationToken cancellationToken)
     {
         var snapshot = settings.GetSnapshot();
@@ -45,10 +42,10 @@ public class NotificationService(JsonStore store, GlobalAppSettings settings, IU
                 error = exception.Message;
                 logger.LogError(exception, "Sending mail '{Subject}' failed", message.Subject);
             }
-            store.Insert(Table, id => new NotificationRecord
+            await SaveAsync(new NotificationRecord
             {
-                Id = id, Recipients = message.To.Mailboxes.Select(a => a.Address).ToArray(), Subject = message.Subject, SentAt = DateTime.UtcNow, Error = error,
-            });
+                Recipients = message.To.Mailboxes.Select(a => a.Address).ToArray(), Subject = message.Subject, SentAt = DateTime.UtcNow, Error = error,
+            }, cancellationToken);
         }
     }
 
@@ -56,8 +53,7 @@ public class NotificationService(JsonStore store, GlobalAppSettings settings, IU
     public async Task DeleteAllForUser(int userId, CancellationToken cancellationToken)
     {
         var email = (await userDatabase.GetUsersAsync(cancellationToken, userId)).SingleOrDefault()?.Email;
-        if (email == null) return;
-        foreach (var record in store.GetAll<NotificationRecord>(Table).Where(a => a.Recipients.Contains(email, StringComparer.OrdinalIgnoreCase)))
-            store.Delete(Table, record.Id.ToString());
+        if (email != null)
+            await DeleteWhereAsync(a => a.Recipients.Contains(email, StringComparer.OrdinalIgnoreCase));
     }
 }
