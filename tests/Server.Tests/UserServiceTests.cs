@@ -44,8 +44,17 @@ public sealed class UserServiceTests : IDisposable
         var first = await Service.CreateUserAsync(Source("ann@example.test", lockSecret: "invite"), Ct);
         Assert.False(first.Archived);
         Assert.Equal("invite", TripleDesHelper.Decrypt(first.LockSecret!));
-        Assert.True((await Service.CreateUserAsync(Source("bob@example.test", lockSecret: "invite"), Ct)).Archived);
+        var bob = await Service.CreateUserAsync(Source("bob@example.test", lockSecret: "invite"), Ct);
+        Assert.True(bob.Archived);
         Assert.False(await Service.IsUnlimitedLicenseAsync(Ct));
+        // An archived user's mail error is kept, and once unlocked they still cannot sign in.
+        await Service.SetMailErrorAsync(bob.UserId, "bounced", Ct);
+        Assert.Equal("bounced", (await ReadAsync(bob.UserId)).MailError);
+        Assert.NotNull(await Service.UnlockUserAsync(Source("bob@example.test", "pw", lockSecret: "invite"), Ct));
+        Assert.Equal(HttpStatusCode.BadRequest, (await _server.RequestTokenAsync("bob@example.test", "pw")).StatusCode);
+        // An archived user takes no seat.
+        await Service.DeleteUserAsync(first.UserId, Ct);
+        Assert.True(await Service.IsUserCountBelowLicenseLimitAsync(Ct));
 
         await Assert.ThrowsAsync<ArgumentException>(() => Service.CreateUserAsync(Source("carl@example.test"), Ct));
         await Assert.ThrowsAsync<ArgumentException>(() => Service.CreateUserAsync(Source("", lockSecret: "s"), Ct));
@@ -127,8 +136,18 @@ public sealed class UserServiceTests : IDisposable
         Assert.Empty(await leaves.GetAllAsync(Ct));
         Assert.Single(await _server.Resolve<LeaveTypeDatabase>().GetAllAsync(Ct));
         Assert.Single(await _server.Resolve<TagCombinationListDatabase>().GetAllAsync(Ct));
-        using var left = await _server.Resolve<AssignmentUpdaterFactory>().CreateAsync(Ct);
-        Assert.Equal([new Assignment(bob.UserId, "t1")], left.Assignments);
+        using (var left = await _server.Resolve<AssignmentUpdaterFactory>().CreateAsync(Ct))
+            Assert.Equal([new Assignment(bob.UserId, "t1")], left.Assignments);
+
+        // The newest user's id is not given again, also after a restart, so the next user does not
+        // inherit the role membership that the delete leaves for the sweep.
+        var dave = await UserAsync("dave");
+        await _server.Resolve<ServerRoleDatabase>().SaveAsync(new ServerRole { UserIds = [dave.UserId] }, Ct);
+        await Service.DeleteUserAsync(dave.UserId, Ct);
+        _server.Restart();
+        var eve = await UserAsync("eve");
+        await Service.RemoveAllDeletedUserReferencesAsync(Ct);
+        Assert.DoesNotContain(eve.UserId, (await _server.Resolve<ServerRoleDatabase>().GetAllAsync(Ct)).SelectMany(a => a.UserIds));
     }
 
     [Fact]
@@ -159,9 +178,11 @@ public sealed class UserServiceTests : IDisposable
     public async Task EmailPrimaryTeamAndMailErrorAreSetWithTheirRefusals()
     {
         var ann = await UserAsync("ann", a => a.LockSecret = "x");
-        var bob = await UserAsync("bob");
-        await Service.ChangeUserEmailAsync(ann.UserId, "new@example.test", Ct);
-        Assert.Equal(("new@example.test", "new@example.test"), ((await ReadAsync(ann.UserId)).Username, (await ReadAsync(ann.UserId)).UserKey));
+        var bob = await UserAsync("bob", a => a.Password = _server.Resolve<PasswordHasher>().HashPassword("pw"));
+        await Service.ChangeUserEmailAsync(bob.UserId, "Bob.Marsh@Example.test", Ct);
+        Assert.Equal(("Bob.Marsh@Example.test", "Bob.Marsh@Example.test"), ((await ReadAsync(bob.UserId)).Username, (await ReadAsync(bob.UserId)).UserKey));
+        Assert.Equal(HttpStatusCode.OK, (await _server.RequestTokenAsync("Bob.Marsh@Example.test", "pw")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _server.RequestTokenAsync("bob.marsh@example.test", "pw")).StatusCode);
         await Assert.ThrowsAsync<Oblatix.ManicTime.Server.NotFoundException>(() => Service.ChangeUserEmailAsync(99, "x@example.test", Ct));
 
         Assert.Equal(5, (await Service.SetPrimaryTeamAsync(ann.UserId, 5, Ct))!.PrimaryTeamId);

@@ -96,7 +96,7 @@ public partial class UserService : IUserService
         int maximumUsers = _licenseReader.Evaluate()?.Quota.SeatCount ?? 1;
         // Only users that are neither deleted nor archived take a seat. The check is strict, so with
         // a limit of 10 the answer is true only while 9 or fewer are counted.
-        int count = (await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken)).Length;
+        int count = (await _userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false}, cancellationToken)).Length;
         return count < maximumUsers;
     }
 

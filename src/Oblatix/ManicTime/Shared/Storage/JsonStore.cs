@@ -11,6 +11,8 @@ namespace Oblatix.ManicTime.Shared.Storage;
 /// </summary>
 public class JsonStore
 {
+    private const string LastIdsTable = "LastIds";
+
     private readonly string _connectionString;
     private readonly ConcurrentDictionary<string, bool> _createdTables = new();
     private readonly object _insertLock = new();
@@ -43,16 +45,21 @@ public class JsonStore
 
     public void Delete(string table, string id) => Write(table, "DELETE FROM \"{0}\" WHERE id = $id", ("$id", id));
 
-    /// <summary>Stores a new record under the next free whole-number id.</summary>
+    /// <summary>
+    /// Stores a new record under the next whole-number id. As with an identity column, an id once given
+    /// in a table is never given again, also after its record is deleted.
+    /// </summary>
     public T Insert<T>(string table, Func<int, T> create)
     {
         lock (_insertLock)
         {
-            // Inside a transaction the id is read after the write lock is taken, so that no other
+            // Inside a transaction the ids are read after the write lock is taken, so that no other
             // transaction can take the same id.
-            var id = 1 + Read<long>(table, "SELECT COALESCE(MAX(CAST(id AS INTEGER)), 0) FROM \"{0}\"", write: true).Single();
+            var id = 1 + Math.Max(Read<long>(table, "SELECT COALESCE(MAX(CAST(id AS INTEGER)), 0) FROM \"{0}\"", write: true).Single(),
+                Get<long>(LastIdsTable, table));
             var value = create((int)id);
             Put(table, id.ToString(), value);
+            Put(LastIdsTable, table, id);
             return value;
         }
     }

@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Shared.Helpers;
+
 namespace Oblatix.ManicTime.Shared.Users;
 
 public interface IUserDatabase
@@ -40,7 +42,8 @@ public static class UserDatabaseExtensions
 }
 
 /// <summary>
-/// Which users to read. Archived and deleted users are left out unless the query includes them.
+/// Which users to read. Deleted users are left out; archived ones are read unless the query leaves
+/// them out. User keys match whatever their case.
 /// </summary>
 public record UserDatabaseQuery
 {
@@ -49,8 +52,7 @@ public record UserDatabaseQuery
     public int[]? UserIds { get; init; }
     public string? UserType { get; init; }
     public string? UserKey { get; init; }
-    public bool IncludeArchived { get; init; }
-    public bool IncludeMarkedAsDeleted { get; init; }
+    public bool IncludeArchived { get; init; } = true;
 
     public UserDatabaseQuery WithUserIds(params int[] userIds) => this with { UserIds = userIds };
 
@@ -59,7 +61,7 @@ public record UserDatabaseQuery
     public bool Matches(ServerUser user) =>
         (UserIds == null || UserIds.Contains(user.UserId))
         && (UserType == null || user.UserType == UserType)
-        && (UserKey == null || user.UserKey == UserKey)
+        && (UserKey == null || user.UserKey.EqualsIgnoringCase(UserKey))
         && (IncludeArchived || !user.Archived)
-        && (IncludeMarkedAsDeleted || !user.Deleted);
+        && !user.Deleted;
 }

@@ -1,5 +1,6 @@
 using MimeKit;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Storage;
 
 namespace Oblatix.ManicTime.Shared.Users;
@@ -39,7 +40,7 @@ public class UserDatabase(JsonStore store, GlobalAppSettings settings) : IUserDa
     public Task<ServerUser?> FindAsync(IUserSource userSource, CancellationToken cancellationToken)
     {
         var guid = userSource.UserModifiableFields.UserGuid;
-        return Task.FromResult(ReadAll().LastOrDefault(a => a.UserType == userSource.UserType && a.UserKey == userSource.UserKey && !a.Deleted
+        return Task.FromResult(ReadAll().LastOrDefault(a => a.UserType == userSource.UserType && a.UserKey.EqualsIgnoringCase(userSource.UserKey) && !a.Deleted
                                                             && (guid == null || a.UserGuid == guid)));
     }
 
@@ -48,7 +49,7 @@ public class UserDatabase(JsonStore store, GlobalAppSettings settings) : IUserDa
         var guid = userSource.UserModifiableFields.UserGuid;
         return Task.FromResult(guid == null
             ? null
-            : ReadAll().LastOrDefault(a => a.UserType == userSource.UserType && a.UserKey == userSource.UserKey && !a.Deleted && a.UserGuid != guid));
+            : ReadAll().LastOrDefault(a => a.UserType == userSource.UserType && a.UserKey.EqualsIgnoringCase(userSource.UserKey) && !a.Deleted && a.UserGuid != guid));
     }
 
     /// <summary>A user with no id yet gets the next free one.</summary>
@@ -71,7 +72,7 @@ public class UserDatabase(JsonStore store, GlobalAppSettings settings) : IUserDa
 
     public async Task UpdateFromActiveDirectoryAsync(ActiveDirectoryUser directoryUser, CancellationToken cancellationToken)
     {
-        foreach (var user in ReadAll().Where(a => a.UserKey == directoryUser.UserKey))
+        foreach (var user in ReadAll().Where(a => a.UserKey.EqualsIgnoringCase(directoryUser.UserKey)))
             await SaveAsync(user.Update(directoryUser.Username, directoryUser.DisplayName, user.UserKey, directoryUser.Email), cancellationToken);
     }
 

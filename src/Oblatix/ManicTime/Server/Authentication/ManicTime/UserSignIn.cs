@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 
 /// <summary>
 /// Users of the server's own sign-in type are keyed by their lower-cased user name. A locked (lock
-/// secret set), deleted or deactivated user cannot sign in.
+/// secret set), deleted, deactivated or archived user cannot sign in.
 /// </summary>
 public class UserSignIn(IUserDatabase userDatabase, PasswordHasher passwordHasher)
 {
@@ -16,6 +16,6 @@ public class UserSignIn(IUserDatabase userDatabase, PasswordHasher passwordHashe
         var source = new ManicTimeUser(username);
         var users = await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(source.UserType, source.UserKey), cancellationToken);
         return users.SingleOrDefault(a =>
-            a.LockSecret == null && !a.Deleted && !a.Deactivated && passwordHasher.VerifyPassword(a.Password, password));
+            a.LockSecret == null && !a.Deleted && !a.Deactivated && !a.Archived && passwordHasher.VerifyPassword(a.Password, password));
     }
 }
