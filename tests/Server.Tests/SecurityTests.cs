@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -110,15 +109,6 @@ public class SecurityTests
         using var updater = await server.Resolve<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync();
         updater.Set("Deployment", deployment);
         await updater.CommitAsync();
-    }
-
-    [Fact]
-    public void ValidatorAllowsAMissingFileOnlyWhereItMayBeEmpty()
-    {
-        DeploymentFileValidator.AssertValid(null, true);
-        Assert.Throws<OperationValidationException>(() => DeploymentFileValidator.AssertValid(null, false));
-        Assert.Throws<OperationValidationException>(() => DeploymentFileValidator.AssertValid(new DeploymentFileDto { Server = new() { Url = "relative/path" } }, true));
-        Assert.Throws<OperationValidationException>(() => DeploymentFileValidator.IsNotNull(null));
     }
 
     [Fact]

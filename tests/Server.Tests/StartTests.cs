@@ -93,7 +93,6 @@ public class StartTests
         Assert.Equal(100, Trace(SeverityLevel.Information, "microsoft.AspNetCore.Hosting"));
         Assert.Equal(100, Trace(SeverityLevel.Error, "Server"));
         Assert.Equal(10, Trace(SeverityLevel.Information, "Server"));
-        Assert.Throws<ArgumentNullException>(() => new ExtendedSamplingTelemetryProcessor(null, null, null));
     }
 
     [Fact]

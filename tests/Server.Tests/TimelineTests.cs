@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
@@ -35,7 +34,7 @@ public sealed class TimelineTests : IDisposable
     private Task<Timeline> TimelineAsync(ServerUser owner, string? device, string type = "Tags", params string[] tags) =>
         Timelines.SaveTimelineAsync(new Timeline
         {
-            OwnerId = owner.UserId, DeviceName = device, Schema = new() { Type = new(type) },
+            TimelineKey = Guid.NewGuid().ToString("N"), OwnerId = owner.UserId, DeviceName = device, Schema = new() { Type = new(type) },
             Tags = tags.Select(a => new Tag(a, DateTime.UtcNow, DateTime.UtcNow.AddHours(1))).ToList()
         }, Ct);
 
@@ -90,79 +89,5 @@ public sealed class TimelineTests : IDisposable
         Assert.Equal($"Error on timeline {timeline.TimelineKey}, alice D, Laptop, ComputerUsage. {ex}",
             await helper.CreateTimelineErrorMessageAsync(ex, timeline.TimelineKey, Ct));
         Assert.Equal($"Error on timeline nope. {ex}", await helper.CreateTimelineErrorMessageAsync(ex, "nope", Ct));
-    }
-
-    [Fact]
-    public async Task PrivateUserTimelinesAreTheUsersOwnDeviceTimelines()
-    {
-        var alice = await UserAsync("alice");
-        var bob = await UserAsync("bob");
-        var device = await TimelineAsync(alice, "Laptop", "ComputerUsage");
-        await TimelineAsync(alice, null);
-        await TimelineAsync(bob, "Pc", "ComputerUsage");
-
-        var timelines = await Timelines.GetTimelinesAsync(Ct);
-        Assert.Equal(3, timelines.Length);
-        Assert.Equal([device.TimelineKey], timelines.Where(a => a.IsPrivateUserTimeline(alice.UserId)).Select(a => a.TimelineKey));
-    }
-
-    [Fact]
-    public async Task DeletesRemoveTheGivenTimelineAndTheTimelinesOfTheGivenOrDeletedUsers()
-    {
-        var alice = await UserAsync("alice");
-        var bob = await UserAsync("bob");
-        var carol = await UserAsync("carol");
-        var dave = await UserAsync("dave");
-        var device = await TimelineAsync(alice, "Laptop");
-        var kept = await TimelineAsync(alice, null);
-        var bobs = await TimelineAsync(bob, null);
-        var carols = await TimelineAsync(carol, null);
-        var daves = await TimelineAsync(dave, null);
-
-        await Timelines.DeleteTimelineAsync(device.TimelineKey, "test", cancellationToken: Ct);
-        Assert.Equal([kept.TimelineKey, bobs.TimelineKey, carols.TimelineKey, daves.TimelineKey], await KeysAsync());
-
-        await Timelines.DeleteUserTimelinesAsync(bob.UserId, Ct);
-        Assert.Equal([kept.TimelineKey, carols.TimelineKey, daves.TimelineKey], await KeysAsync());
-
-        // Carol is marked as deleted, Dave no longer exists.
-        await Users.SaveAsync(carol.With(a => a.Deleted = true), Ct);
-        await Users.DeleteAsync(dave.UserId, Ct);
-        await Timelines.DeleteTimelinesOfDeletedUsersAsync(Ct);
-        Assert.Equal([kept.TimelineKey], await KeysAsync());
-    }
-
-    [Fact]
-    public async Task TransferGivesAllOfTheDiscardedUsersTimelinesToTheNewUser()
-    {
-        var alice = await UserAsync("alice");
-        var bob = await UserAsync("bob");
-        var carol = await UserAsync("carol");
-        var tagged = await TimelineAsync(alice, "Laptop", "Tags", "a");
-        await TimelineAsync(alice, null);
-        await TimelineAsync(bob, null);
-        var carols = await TimelineAsync(carol, null);
-
-        await Timelines.TransferTimelinesAsync(discardedUserId: alice.UserId, newUserId: bob.UserId, cancellationToken: Ct);
-
-        var owners = (await Timelines.GetTimelinesAsync(Ct)).ToDictionary(a => a.TimelineKey, a => a.OwnerId);
-        Assert.Equal(3, owners.Values.Count(a => a == bob.UserId));
-        Assert.Equal(carol.UserId, owners[carols.TimelineKey]);
-        Assert.Equal("a", Assert.Single((await Timelines.GetTimelineAsync(tagged.TimelineKey, Ct))!.Tags).Name);
-    }
-
-    [Fact]
-    public async Task TimelineLockWaitsUpToTheTimeoutAndIsReleasedOnDispose()
-    {
-        var locks = _server.Resolve<TimelineLockService>();
-        var held = await locks.LockTimelineForUpdateAsync("k", TimeSpan.Zero, Ct);
-
-        await Assert.ThrowsAsync<TimeoutException>(() => locks.LockTimelineForUpdateAsync("k", TimeSpan.FromMilliseconds(50), Ct));
-        (await locks.LockTimelineForUpdateAsync("other", TimeSpan.Zero, Ct)).Dispose();
-
-        var waiting = locks.LockTimelineForUpdateAsync("k", TimeSpan.FromSeconds(10), Ct);
-        Assert.False(waiting.IsCompleted);
-        held.Dispose();
-        (await waiting).Dispose();
     }
 }

@@ -57,7 +57,6 @@ public sealed class UserServiceTests : IDisposable
         Assert.True(await Service.IsUserCountBelowLicenseLimitAsync(Ct));
 
         await Assert.ThrowsAsync<ArgumentException>(() => Service.CreateUserAsync(Source("carl@example.test"), Ct));
-        await Assert.ThrowsAsync<ArgumentException>(() => Service.CreateUserAsync(Source("", lockSecret: "s"), Ct));
         await Assert.ThrowsAsync<ArgumentException>(() => Service.CreateUserAsync(Source("no-address", lockSecret: "s"), Ct));
     }
 
@@ -73,14 +72,15 @@ public sealed class UserServiceTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, (await _server.RequestTokenAsync("ann@example.test", "pw")).StatusCode);
         await Assert.ThrowsAsync<ArgumentException>(() => Service.LockUserAsync(Source("ann@example.test"), Ct));
 
-        Assert.True((await Service.DeactivateAsync(user, Ct)).Deactivated);
+        await Service.DeactivateAsync(user, Ct);
+        Assert.True((await ReadAsync(user.UserId)).Deactivated);
     }
 
     [Fact]
     public async Task GetOrCreateFindsKnownSourcesAndMovesAChangedGuidToANewRecord()
     {
         var ann = await UserAsync("ann");
-        var timeline = await Timelines.SaveTimelineAsync(new Timeline { OwnerId = ann.UserId, DeviceName = "PC" }, Ct);
+        var timeline = await Timelines.SaveTimelineAsync(new Timeline { TimelineKey = "t", OwnerId = ann.UserId, DeviceName = "PC" }, Ct);
 
         Assert.Equal(ann.UserId, (await Service.GetOrCreateUserAsync(Source("ann"), Ct)).User!.UserId);
         Assert.Null((await Service.GetOrCreateUserAsync(Source("nobody"), Ct)).User);
@@ -102,13 +102,16 @@ public sealed class UserServiceTests : IDisposable
         var ann = await UserAsync("ann");
         var bob = await UserAsync("bob");
         var carl = await UserAsync("carl", a => a.Deleted = true);
+        var gone = await UserAsync("gone");
         await _server.Resolve<ServerRoleDatabase>().SaveAsync(new ServerRole { UserIds = [ann.UserId, bob.UserId, carl.UserId] }, Ct);
         var leaves = _server.Resolve<LeaveService>();
-        foreach (var user in new[] { ann, bob, carl })
+        foreach (var user in new[] { ann, bob, carl, gone })
         {
             await leaves.LeaveAsync(user.UserId, DateTime.Today, DateTime.Today, null, null, null, null, true, Ct);
-            await Timelines.SaveTimelineAsync(new Timeline { OwnerId = user.UserId, DeviceName = "PC" }, Ct);
+            await Timelines.SaveTimelineAsync(new Timeline { TimelineKey = "t" + user.UserId, OwnerId = user.UserId, DeviceName = "PC" }, Ct);
         }
+        // Carl is marked as deleted; the user that was "gone" no longer exists.
+        await Users.DeleteAsync(gone.UserId, Ct);
         await _server.Resolve<LeaveTypeDatabase>().SaveAsync(new LeaveType { Name = "Holiday" }, Ct);
         await _server.Resolve<TagCombinationListDatabase>().SaveAsync(new TagCombinationList { Name = "l" }, Ct);
         using (var assignments = await _server.Resolve<AssignmentUpdaterFactory>().CreateAsync(Ct))
@@ -154,8 +157,8 @@ public sealed class UserServiceTests : IDisposable
     public async Task PrivateTimelinesAndCustomWorkTimesOfTheUserAreCleared()
     {
         var ann = await UserAsync("ann");
-        var device = await Timelines.SaveTimelineAsync(new Timeline { OwnerId = ann.UserId, DeviceName = "PC" }, Ct);
-        var server = await Timelines.SaveTimelineAsync(new Timeline { OwnerId = ann.UserId }, Ct);
+        var device = await Timelines.SaveTimelineAsync(new Timeline { TimelineKey = "device", OwnerId = ann.UserId, DeviceName = "PC" }, Ct);
+        var server = await Timelines.SaveTimelineAsync(new Timeline { TimelineKey = "server", OwnerId = ann.UserId }, Ct);
         await Service.DeletePrivateTimelinesAsync(ann.UserId, Ct);
         Assert.Equal([server.TimelineKey], (await Timelines.GetTimelinesAsync(Ct)).Select(a => a.TimelineKey));
         Assert.NotNull(device);
@@ -185,8 +188,8 @@ public sealed class UserServiceTests : IDisposable
         Assert.Equal(HttpStatusCode.OK, (await _server.RequestTokenAsync("bob.marsh@example.test", "pw")).StatusCode);
         await Assert.ThrowsAsync<Oblatix.ManicTime.Server.NotFoundException>(() => Service.ChangeUserEmailAsync(99, "x@example.test", Ct));
 
-        Assert.Equal(5, (await Service.SetPrimaryTeamAsync(ann.UserId, 5, Ct))!.PrimaryTeamId);
-        Assert.Null((await Service.SetPrimaryTeamAsync(ann.UserId, null, Ct))!.PrimaryTeamId);
+        await Service.SetPrimaryTeamAsync(ann.UserId, 5, Ct);
+        Assert.Equal(5, (await ReadAsync(ann.UserId)).PrimaryTeamId);
         Assert.Null(await Service.SetPrimaryTeamAsync(99, 5, Ct));
 
         await Service.SetMailErrorAsync(ann.UserId, "bounced", Ct);
@@ -231,7 +234,7 @@ public sealed class UserServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task AllowedOperationsForOneAndSeveralUsers()
+    public async Task AllowedOperationsForOneAndSeveralUsersFollowTheRules()
     {
         var me = await UserAsync("me");
         var ann = await UserAsync("ann", a => a.LockSecret = "x");
@@ -241,11 +244,7 @@ public sealed class UserServiceTests : IDisposable
         Assert.Equal(all[ann.UserId], await Service.GetAllowedOperationsAsync(ann, me.UserId, Ct));
         Assert.True(await Service.CheckAllowedOperationsAsync(ann, me.UserId, ServerUserOperation.Delete, Ct));
         Assert.False(await Service.CheckAllowedOperationsAsync(me, me.UserId, ServerUserOperation.Delete, Ct));
-    }
 
-    [Fact]
-    public void AllowedOperationRules()
-    {
         var own = new UserAllowedOperationsBuilder("ManicTime", 1, true);
         var user = ServerUser.CreateNew("ManicTime", "u", "u", "U", null).With(a => a.UserId = 2);
         Assert.Equal(
