@@ -1,4 +1,4 @@
-// Stand-in for the obfuscator's hidden integer table (DESIGN.md, "Keys and hidden values"). It decodes
+// Stand-in for the obfuscator's hidden integer table (README.md, "Stand-ins"). It decodes
 // nothing: every entry is 0, so what rests on the real numbers cannot give its original result.
 internal static class IntConstants
 {
