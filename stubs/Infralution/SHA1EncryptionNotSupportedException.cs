@@ -2,13 +2,4 @@
 // licensing library, which no registry serves. Only its type is needed: LicenseController catches it.
 namespace Infralution;
 
-public class SHA1EncryptionNotSupportedException : Exception
-{
-    public SHA1EncryptionNotSupportedException()
-    {
-    }
-
-    public SHA1EncryptionNotSupportedException(string message, Exception? innerException) : base(message, innerException)
-    {
-    }
-}
+public class SHA1EncryptionNotSupportedException : Exception;

@@ -2,6 +2,7 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Infra;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security;
@@ -81,10 +82,5 @@ public class UserContextAccessor(IHttpContextAccessor httpContextAccessor, IUser
         var context = LoadContextAsync(userId, CancellationToken.None).GetAwaiter().GetResult();
         httpContext.Items[typeof(UserContext)] = context;
         return context;
-    }
-
-    private sealed class Scope(Action dispose) : IDisposable
-    {
-        public void Dispose() => dispose();
     }
 }

@@ -27,8 +27,6 @@ public class TimelineService(JsonStore store, IUserDatabase userDatabase) : ITim
 
     public Task<Timeline> SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken)
     {
-        if (string.IsNullOrEmpty(timeline.TimelineKey))
-            timeline.TimelineKey = Guid.NewGuid().ToString("N");
         store.Put(Table, timeline.TimelineKey, timeline);
         return Task.FromResult(timeline);
     }

@@ -24,12 +24,6 @@ public class CustomWorkTimeSettingsService(JsonStore store)
             .Select(a => new CustomWorkTimeEntry(a.UserId, a.Settings!))
             .ToArray());
 
-    public Task SaveCustomWorkTimeSettingsAsync(int userId, CustomWorkTimeDays settings, CancellationToken cancellationToken)
-    {
-        store.Put(Table, userId.ToString(), settings);
-        return Task.CompletedTask;
-    }
-
     /// <summary>Deletes the user's work times that start at the given times; the record goes when none are left.</summary>
     public Task DeleteCustomWorkTimeSettings(int userId, List<DateTime> startTimes)
     {

@@ -23,11 +23,9 @@ public interface IWindowsUserFinder
     Task<ActiveDirectoryUser[]> FindAllUsersAsync(DirectorySearcher directorySearcher, CancellationToken cancellationToken);
 }
 
-public class GetOrCreateUserResult(ServerUser? user, bool created = false, ResultStatus status = ResultStatus.Success, Exception? exception = null)
+public class GetOrCreateUserResult(ServerUser? user, ResultStatus status = ResultStatus.Success, Exception? exception = null)
 {
     public ServerUser? User { get; } = user;
-    public ServerUser ServerUser => User!;
-    public bool Created { get; } = created;
     public ResultStatus Status { get; } = status;
     public Exception? Exception { get; } = exception;
 }

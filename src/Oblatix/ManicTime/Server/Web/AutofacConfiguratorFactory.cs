@@ -37,11 +37,11 @@ namespace Oblatix.ManicTime.Server.Web;
 
 public static class AutofacConfiguratorFactory
 {
-    public static AutofacConfigurator Create(GlobalAppSettings settings, ServerStartupArguments arguments) => new(settings, arguments);
+    public static AutofacConfigurator Create(GlobalAppSettings settings, ServerStartupArguments arguments) => new(settings);
 }
 
 /// <summary>Builds the server's one container.</summary>
-public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArguments arguments)
+public class AutofacConfigurator(GlobalAppSettings settings)
 {
     public IServiceProvider Configure()
     {
@@ -49,7 +49,6 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         var builder = new ContainerBuilder();
         builder.Register(_ => container!).As<IContainer>().ExternallyOwned();
         builder.RegisterInstance(settings);
-        builder.RegisterInstance(arguments);
         builder.Register(_ => settings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
         builder.RegisterInstance(LoggerFactory.Create(l => l.AddProvider(new FileLoggerProvider(new FileLoggerWriter(settings))))).As<ILoggerFactory>();
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();

@@ -1,11 +1,14 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 /// <summary>Runs the delegates one at a time.</summary>
-public class AsyncLockWithKey(bool singleLock)
+public class AsyncLockWithKey
 {
     private readonly SemaphoreSlim _semaphore = new(1, 1);
 
-    public bool SingleLock { get; } = singleLock;
+    /// <summary>The one lock is a single lock for every key, as its only user asks.</summary>
+    public AsyncLockWithKey(bool singleLock)
+    {
+    }
 
     public async Task<T> ExecuteAsync<T>(Func<Task<T>> action, CancellationToken cancellationToken)
     {

@@ -42,8 +42,6 @@ public static class ConsoleWriter
 
     public static void Info(string message) => Write(ConsoleWriterEntryType.Info, message, ConsoleLineEnding.EndOfLine);
 
-    public static void Error(string message) => Write(ConsoleWriterEntryType.Error, message, ConsoleLineEnding.EndOfLine);
-
     [ThreadStatic] private static bool t_inOutput;
 
     private static void Write(ConsoleWriterEntryType entryType, string entry, ConsoleLineEnding lineEnding)

@@ -67,9 +67,10 @@ public static class TransactionContext
             Connection = null;
         }
     }
+}
 
-    private sealed class Scope(Action dispose) : IDisposable
-    {
-        public void Dispose() => dispose();
-    }
+/// <summary>Ends an ambient context (a transaction's or a user's) when it is disposed.</summary>
+internal sealed class Scope(Action dispose) : IDisposable
+{
+    public void Dispose() => dispose();
 }

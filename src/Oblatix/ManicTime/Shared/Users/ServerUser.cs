@@ -129,7 +129,7 @@ public class UserLoginCreateAndUpdateRequest(UserLogin login)
     public UserLogin Login { get; } = login;
 }
 
-public record UserCreateAndUpdateResult(ServerUser Entity, bool Created);
+public record UserCreateAndUpdateResult(ServerUser Entity);
 
 /// <summary>Which users GetAllAsync reads.</summary>
 public class ServerUserFilter

@@ -67,7 +67,7 @@ public class UserDatabase(JsonStore store, GlobalAppSettings settings) : IUserDa
         var existing = ReadAll().FirstOrDefault(a => a.UserGuid == request.UserGuid);
         var user = existing?.Update(request.Username, existing.DisplayName, existing.UserKey)
                    ?? ServerUser.CreateNew(login.UserType, login.UserKey, request.Username, login.DisplayName, login.Email).With(a => a.UserGuid = request.UserGuid);
-        return new UserCreateAndUpdateResult(await SaveAsync(user, cancellationToken), existing == null);
+        return new UserCreateAndUpdateResult(await SaveAsync(user, cancellationToken));
     }
 
     public async Task UpdateFromActiveDirectoryAsync(ActiveDirectoryUser directoryUser, CancellationToken cancellationToken)
