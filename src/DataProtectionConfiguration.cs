@@ -135,8 +135,9 @@ internal class DirectoryXmlRepository : IXmlRepository
             _logger.LogError(e,
                 "Failed to read key file '{0}'. Since the .xml file is only internal file that is about to rotate (160 days by default) I have put it to backup folder and hope next rotation will be better. In case it is not, please contact support and attach the .xml file",
                 filePath);
-            // An unreadable key file is deleted, so keys stored in it cannot be recovered.
-            File.Delete(filePath);
+            // An unreadable key file is moved to the backup folder beside it, so it can be recovered.
+            var backupDirectory = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(filePath)!, "backup"));
+            File.Move(filePath, Path.Combine(backupDirectory.FullName, Path.GetFileName(filePath)), true);
             return null;
         }
     }

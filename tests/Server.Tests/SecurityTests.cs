@@ -102,6 +102,11 @@ public class SecurityTests
         Assert.Equal("https://time.example", (string)(await GetJsonAsync(admin, "ui-api/setup"))["server"]!["url"]);
         await SetDeploymentAsync(server, new DeploymentFileDto { Server = new ClientSettingsServerDto { Url = "ftp://time.example" } });
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("ui-api/setup")).StatusCode);
+
+        // The file carries the server password: a user without the setup operation gets none of it.
+        await AddUserAsync(server, "viewer", "pw", null, Operation.ViewUsers);
+        var viewer = await server.SignInAsync("viewer", "pw");
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsync("ui-api/setup", null)).StatusCode);
     }
 
     private static async Task SetDeploymentAsync(TestServer server, DeploymentFileDto deployment)
@@ -123,5 +128,9 @@ public class SecurityTests
         Assert.Equal("0", await Check("locked"));
         Assert.Equal("0", await Check("nobody"));
         Assert.Equal("0", await Check(""));
+
+        await AddUserAsync(server, "viewer", "pw", null, Operation.ViewUsers);
+        var viewer = await server.SignInAsync("viewer", "pw");
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("ui-api/setup/checkUser?clientUsername=admin")).StatusCode);
     }
 }

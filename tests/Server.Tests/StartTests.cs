@@ -2,11 +2,16 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
+using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Ui;
 
@@ -35,7 +40,10 @@ public class StartTests
 
             server.Restart();
             Assert.Equal(keys, KeyFiles(server));
+            var settings = server.Resolve<GlobalAppSettings>();
             server.Stop();
+            // The startup services are stopped too: the storage service lets go of the database.
+            Assert.Null(settings.Store);
 
             Assert.Contains("Listening on " + server.Url, server.Log);
             Assert.EndsWith("Application stopped." + Environment.NewLine, server.Log);
@@ -49,7 +57,7 @@ public class StartTests
     }
 
     [Fact]
-    public void DamagedKeyFileIsLoggedAndRemoved()
+    public void DamagedKeyFileIsLoggedAndMovedToTheBackupFolder()
     {
         using var server = new TestServer();
         server.Stop();
@@ -58,6 +66,7 @@ public class StartTests
 
         using var restarted = new TestServer(new DirectoryInfo(server.Folder));
         Assert.False(File.Exists(damaged));
+        Assert.Equal("not encrypted", File.ReadAllText(Path.Combine(Path.GetDirectoryName(damaged)!, "backup", "key-damaged.xml")));
         Assert.Contains("Failed to read key file", restarted.Log);
     }
 
@@ -68,6 +77,31 @@ public class StartTests
             Assert.DoesNotContain("Sampling enabled", plain.Log);
         using var sampled = new TestServer("--AppInsightsSampling:Percentage=25", "--AppInsightsSampling:ExcludedTypes:0=Request");
         Assert.Contains("Sampling enabled: {\"Percentage\":25.0,\"ExcludedTypes\":[\"Request\"]", sampled.Log);
+
+        // With nothing sampled in, only the excluded types reach the channel.
+        var channel = new Channel();
+        var configuration = new TelemetryConfiguration { TelemetryChannel = channel, ConnectionString = "InstrumentationKey=" + Guid.Empty };
+        var services = new ServiceCollection().AddLogging().AddSingleton(configuration)
+            .AddSingleton(Options.Create(new AppInsightsSamplingSettings { Percentage = 0, ExcludedTypes = ["Request", "Event"] }));
+        new ApplicationBuilder(services.BuildServiceProvider()).ConfigureAppInsights();
+        var client = new TelemetryClient(configuration);
+        client.TrackRequest(new RequestTelemetry());
+        client.TrackEvent("e");
+        client.TrackTrace("t");
+        Assert.Equal(["RequestTelemetry", "EventTelemetry"], channel.Select(a => a.GetType().Name));
+    }
+
+    private sealed class Channel : List<ITelemetry>, ITelemetryChannel
+    {
+        public bool? DeveloperMode { get; set; }
+        public string EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => Add(item);
+        public void Flush()
+        {
+        }
+        public void Dispose()
+        {
+        }
     }
 
     private sealed class Sink : ITelemetryProcessor

@@ -43,7 +43,8 @@ public sealed class UserServiceTests : IDisposable
     {
         var first = await Service.CreateUserAsync(Source("ann@example.test", lockSecret: "invite"), Ct);
         Assert.False(first.Archived);
-        Assert.Equal("invite", TripleDesHelper.Decrypt(first.LockSecret!));
+        // Only a salted one-way hash of the lock secret is stored.
+        Assert.True(_server.Resolve<PasswordHasher>().VerifyPassword(first.LockSecret, "invite"));
         var bob = await Service.CreateUserAsync(Source("bob@example.test", lockSecret: "invite"), Ct);
         Assert.True(bob.Archived);
         Assert.False(await Service.IsUnlimitedLicenseAsync(Ct));
@@ -70,6 +71,7 @@ public sealed class UserServiceTests : IDisposable
 
         await Service.LockUserAsync(Source("ann@example.test", lockSecret: "again"), Ct);
         Assert.Equal(HttpStatusCode.BadRequest, (await _server.RequestTokenAsync("ann@example.test", "pw")).StatusCode);
+        Assert.NotNull(await Service.UnlockUserAsync(Source("ann@example.test", "pw", lockSecret: "again"), Ct));
         await Assert.ThrowsAsync<ArgumentException>(() => Service.LockUserAsync(Source("ann@example.test"), Ct));
 
         await Service.DeactivateAsync(user, Ct);

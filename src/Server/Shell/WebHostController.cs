@@ -70,7 +70,7 @@ public class WebHostController
                 ExecuteAndLogError(
                     () =>
                     {
-                        var cancellationTokenSource = new CancellationTokenSource();
+                        using var cancellationTokenSource = new CancellationTokenSource();
                         cancellationTokenSource.CancelAfter(TimeSpan.FromMinutes(3));
 
                         _startupServiceController?

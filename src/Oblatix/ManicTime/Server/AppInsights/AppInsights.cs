@@ -45,9 +45,9 @@ public static class AppInsightsConfigurationExtensions
                     new ExtendedSamplingTelemetryProcessor(a, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
 
 
-            // Excluded types are joined into one comma-separated string, for example
-            // ["Request","Exception"] becomes "Request,Exception"; null means no excluded types.
-            var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+            // Excluded types are joined into the one semicolon-separated string that sampling reads, for
+            // example ["Request","Exception"] becomes "Request;Exception"; null means no excluded types.
+            var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
             managedTelemetryProcessorBuilder.UseSampling(settings.Percentage.Value, excludedTypes);
             // Build must follow every Use call, or the chain does not change.
             managedTelemetryProcessorBuilder.Build();

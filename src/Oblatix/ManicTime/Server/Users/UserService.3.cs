@@ -38,9 +38,9 @@ public partial class UserService : IUserService {
       throw new ArgumentException("CreateUser arguments are invalid or missing.");
     }
 
-    var encryptedPassword = TripleDesHelper.Encrypt(source.LockSecret!);
+    var lockSecretHash = _passwordHasher.HashPassword(source.LockSecret!);
     var isBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
-    var user = ServerUser.CreateNew("ManicTime", source.UserKey, source.Username, source.DisplayName, null, null, null, null, encryptedPassword);
+    var user = ServerUser.CreateNew("ManicTime", source.UserKey, source.Username, source.DisplayName, null, null, null, null, lockSecretHash);
 
     if (!isBelowLimit) {
       user = user.Archive();

@@ -30,7 +30,7 @@ public partial class UserService : IUserService
 		if (userToLock is null)
 			return null;
 
-		userToLock = userToLock.Lock(TripleDesHelper.Encrypt(mtUser.LockSecret));
+		userToLock = userToLock.Lock(_passwordHasher.HashPassword(mtUser.LockSecret));
 		return await _userDatabase.SaveAsync(userToLock, cancellationToken).ConfigureAwait(false);
 	}
 }

@@ -91,7 +91,7 @@ public partial class UserService : IUserService
             .SingleOrDefault();
         // Null is returned both when no user matches and when the supplied lock secret differs, so
         // the caller cannot tell which case applied.
-        if (existingUser == null || existingUser.LockSecret == null || !LockSecretEquals(TripleDesHelper.Decrypt(existingUser.LockSecret), manicTimeUser.LockSecret))
+        if (existingUser == null || existingUser.LockSecret == null || !_passwordHasher.VerifyPassword(existingUser.LockSecret, manicTimeUser.LockSecret))
         {
             return null;
         }
@@ -101,20 +101,6 @@ public partial class UserService : IUserService
         string? cookieSecret = TripleDesHelper.Encrypt(manicTimeUser.CookieSecret);
         var toUpdate = existingUser.Unlock(passwordHash, token, cookieSecret);
         return await _userDatabase.SaveAsync(toUpdate, cancellationToken).ConfigureAwait(false);
-    }
-
-    private static bool LockSecretEquals(string? stored, string supplied)
-    {
-        if (stored == null)
-        {
-            return false;
-        }
-
-        // FixedTimeEquals compares in time that depends only on length, so the comparison does not
-        // leak how many leading bytes of the secret matched.
-        return CryptographicOperations.FixedTimeEquals(
-            Encoding.UTF8.GetBytes(stored),
-            Encoding.UTF8.GetBytes(supplied));
     }
 
     public async Task UpdateNamesFromActiveDirectoryAsync(

@@ -116,7 +116,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             using PrincipalContext context = new PrincipalContext(contextType);
-            UserPrincipal user = UserPrincipal.FindByIdentity(context, securityIdentifier);
+            using UserPrincipal user = UserPrincipal.FindByIdentity(context, securityIdentifier);
             if (user != null)
             {
                 // Falls back to Name when DisplayName is unset. E-mail may be null.

@@ -57,6 +57,8 @@ public class SetupController : Controller
     public async Task<object> CheckUser(string? clientUsername, string? clientPassword, bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -108,6 +110,8 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
