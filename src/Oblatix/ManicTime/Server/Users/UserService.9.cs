@@ -1,8 +1,6 @@
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Autofac;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Http;
