@@ -7,10 +7,7 @@ namespace Oblatix.ManicTime.Server.Settings;
 /// One user's work time where it differs from the server's. A null part follows the server; a part
 /// that is not enabled means no work time of that kind.
 /// </summary>
-public record CustomWorkTimeSettings(int OwnerId, ExpectedWorkHours? ExpectedWorkHours, RequiredPresence? RequiredPresence)
-{
-    public int UserId => OwnerId;
-}
+public record CustomWorkTimeSettings(int OwnerId, ExpectedWorkHours? ExpectedWorkHours, RequiredPresence? RequiredPresence);
 
 public record ExpectedWorkHours(bool Enabled, double Hours);
 

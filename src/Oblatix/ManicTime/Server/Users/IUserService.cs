@@ -92,8 +92,6 @@ public class UserAllowedOperationsBuilder(string authenticationType, int current
 public class UsersAllowedOperationsBuilder(UserAllowedOperationsBuilder builder)
 {
     public IReadOnlySet<ServerUserOperation> GetAllowedOperations(ServerUser user) => builder.Build(user);
-
-    public IReadOnlySet<ServerUserOperation> GetUserAllowedOperations(ServerUser user) => builder.Build(user);
 }
 
 /// <summary>Gives a duplicate user name the directory's name of the same account.</summary>

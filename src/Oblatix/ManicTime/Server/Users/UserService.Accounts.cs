@@ -18,7 +18,7 @@ public partial class UserService : IUserService {
     }
 
     user = user.UserType switch {
-      "ManicTime" => user.Update(email, user.Name, email, null),
+      "ManicTime" => user.Update(email, user.DisplayName, email, null),
       "Windows" => user.Update(user.Username, user.DisplayName, user.UserKey, email),
       _ => throw new UserNotFoundException()
     };

@@ -11,7 +11,7 @@ public partial class UserService : IUserService
         using var _ = Profiler.Task("UserService.UpdateNameFromActiveDirectory");
         // Only Windows authentication resolves a directory account; for any other type the stored
         // user is left untouched.
-        var windowsUser = GlobalAppSettingsExtensions.AuthenticationType(_globalAppSettings.GetSnapshot()) == "Windows"
+        var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
             ? _windowsUserFinder.FindBySecurityId(user.UserKey)
             : null;
         if (windowsUser == null)

@@ -11,7 +11,7 @@ public partial class UserService : IUserService
     {
         // The directory scheme used for the e-mail lookups depends on whether Skype integration is
         // configured.
-        string scheme = this.ScriptRunner.HasConfiguredSkypeIntegration ? "LDAP://" : "WinNT://";
+        string scheme = this.SkypeIntegration.HasConfiguredSkypeIntegration ? "LDAP://" : "WinNT://";
         await this.SaveChangesWithRetryAsync(delegate
         {
             // A null or non-empty domain name binds to that domain. Only an empty string falls
@@ -23,37 +23,37 @@ public partial class UserService : IUserService
                     // An account not found in the directory leaves the stored user unchanged.
                     if (userPrincipal == null)
                         return;
-                    string str1 = userPrincipal.DisplayName;
+                    string displayName = userPrincipal.DisplayName;
                     string userPrincipalName = userPrincipal.UserPrincipalName;
-                    string str2 = userPrincipal.EmailAddress;
+                    string email = userPrincipal.EmailAddress;
                     // The e-mail is looked up in two stages: first from the principal via the
                     // scheme, then built from the principal if still empty.
-                    if (str2 == null || str2 == "")
-                        str2 = this.GetEmailAddressFromUserPrincipal(userPrincipal, scheme);
+                    if (email == null || email == "")
+                        email = this.GetEmailAddressFromUserPrincipal(userPrincipal, scheme);
                     // A display name is built from the stored username and names only when the
                     // directory gives none.
-                    if (string.IsNullOrEmpty(str1))
-                        str1 = this.ConstructDisplayNameFromUserDetails(user.Username, user.FirstName, user.LastName);
-                    if (string.IsNullOrEmpty(str2))
-                        str2 = this.ConstructMailFromUserPrinicipal(userPrincipal, scheme);
+                    if (string.IsNullOrEmpty(displayName))
+                        displayName = this.ConstructDisplayNameFromUserDetails(user.Username, user.FirstName, user.LastName);
+                    if (string.IsNullOrEmpty(email))
+                        email = this.ConstructMailFromUserPrincipal(userPrincipal, scheme);
                     // Each field is written only when it is non-empty and differs from the stored
                     // value, so repeated syncs cause no writes.
-                    if (!string.IsNullOrEmpty(str1))
+                    if (!string.IsNullOrEmpty(displayName))
                     {
-                        if (str1 != user.DisplayName)
-                            this.Mtdb.SetUserDisplayName(user.UserId, str1);
+                        if (displayName != user.DisplayName)
+                            this._userDatabase.SetUserDisplayName(user.UserId, displayName);
                     }
                     // The user principal name, not the directory e-mail, is written as the primary
                     // e-mail. The directory address goes to EMail2.
                     if (!string.IsNullOrEmpty(userPrincipalName))
                     {
-                        if (userPrincipalName != user.EMail)
-                            this.Mtdb.SetUserEmail(user.UserId, userPrincipalName);
+                        if (userPrincipalName != user.Email)
+                            this._userDatabase.SetUserEmail(user.UserId, userPrincipalName);
                     }
-                    if (string.IsNullOrEmpty(str2))
+                    if (string.IsNullOrEmpty(email))
                         return;
-                    if (str2 != user.EMail2)
-                        this.Mtdb.SetUserEmail2(user.UserId, str2);
+                    if (email != user.EMail2)
+                        this._userDatabase.SetUserEmail2(user.UserId, email);
                 }
             }
         }, cancellationToken);
@@ -90,7 +90,7 @@ public partial class UserService : IUserService
         return (await DeactivateUserAsync(serverUser, cancellationToken))!;
     }
 
-    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default (CancellationToken))
+    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
     {
         // No license, or the no-license marker, gives one seat, never unlimited ones.
         int maximumUsers = _licenseReader.Evaluate()?.Quota.SeatCount ?? 1;
@@ -103,7 +103,7 @@ public partial class UserService : IUserService
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(
         IEnumerable<ServerUser> users,
         int currentUserId,
-        CancellationToken cancellationToken = default (CancellationToken))
+        CancellationToken cancellationToken = default)
     {
         // The result has one entry per user id. A duplicate id in users makes ToDictionary throw.
         return await GetUsersAllowedOperationsAsync(currentUserId, users, cancellationToken);
@@ -113,7 +113,7 @@ public partial class UserService : IUserService
         ServerUser user,
         int currentUserId,
         ServerUserOperation serverUserOperation,
-        CancellationToken cancellationToken = default (CancellationToken))
+        CancellationToken cancellationToken = default)
     {
         // Disabled and IsLastAdmin are never accepted as requested operations, even when the
         // allowed set contains them.

@@ -18,19 +18,19 @@ public partial class UserService : IUserService
 	{
 		using Profiler profiler = Profiler.Task("UserService.LockUserAsync");
 		
-		ManicTimeUser mtUser = (ManicTimeUser)user;
-		if (string.IsNullOrEmpty(mtUser.LockSecret))
+		ManicTimeUser manicTimeUser = (ManicTimeUser)user;
+		if (string.IsNullOrEmpty(manicTimeUser.LockSecret))
 			throw new ArgumentException("LockUser arguments are missing.");
 
 		ServerUser[] users = await _userDatabase
-			.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(mtUser.UserType, mtUser.UserKey), cancellationToken)
+			.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
 			.ConfigureAwait(false);
 		
 		ServerUser? userToLock = users.SingleOrDefault();
 		if (userToLock is null)
 			return null;
 
-		userToLock = userToLock.Lock(_passwordHasher.HashPassword(mtUser.LockSecret));
+		userToLock = userToLock.Lock(_passwordHasher.HashPassword(manicTimeUser.LockSecret));
 		return await _userDatabase.SaveAsync(userToLock, cancellationToken).ConfigureAwait(false);
 	}
 }

@@ -12,10 +12,7 @@ public partial class UserService
 {
     private readonly CustomWorkTimeSettingsService _customWorkTimeSettingsService;
 
-    /// <summary>The user database under the name the Active Directory update uses.</summary>
-    private IUserDatabase Mtdb => _userDatabase;
-
-    private ScriptRunnerSettings ScriptRunner => new(_globalAppSettings);
+    private SkypeIntegrationSettings SkypeIntegration => new(_globalAppSettings);
 
     private static GetOrCreateUserResult Success(ServerUser? user) => new(user);
 
@@ -50,12 +47,12 @@ public partial class UserService
 
     /// <summary>The account name at the principal's domain.</summary>
     [SupportedOSPlatform("windows")]
-    private string ConstructMailFromUserPrinicipal(UserPrincipal userPrincipal, string scheme) =>
+    private string ConstructMailFromUserPrincipal(UserPrincipal userPrincipal, string scheme) =>
         string.IsNullOrEmpty(userPrincipal.SamAccountName) ? "" : userPrincipal.SamAccountName + "@" + userPrincipal.Context.Name;
 }
 
 /// <summary>Whether the Skype integration (setting SkypeIntegration) is configured.</summary>
-public class ScriptRunnerSettings(GlobalAppSettings settings)
+public class SkypeIntegrationSettings(GlobalAppSettings settings)
 {
     public bool HasConfiguredSkypeIntegration => settings.GetSnapshot().Get<bool>("SkypeIntegration");
 }

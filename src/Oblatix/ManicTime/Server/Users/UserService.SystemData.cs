@@ -36,7 +36,7 @@ public partial class UserService : IUserService
 
         // Delete custom days from custom worktime settings related to this user
         var customWorkTimeSettings = globalAppSettings.GetWorkTimeCustomWorkTime();
-        var toRemove = customWorkTimeSettings.Where(x => x.UserId == userId).ToArray();
+        var toRemove = customWorkTimeSettings.Where(x => x.OwnerId == userId).ToArray();
         if (toRemove.Any())
         {
             customWorkTimeSettings.RemoveRange(toRemove);

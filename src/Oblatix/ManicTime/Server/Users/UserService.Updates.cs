@@ -1,6 +1,5 @@
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq.Expressions;
-using System.Reactive.Linq;
 using Autofac;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Http;
@@ -18,7 +17,7 @@ public partial class UserService : IUserService
         // SingleOrDefault throws if more than one user matches the id, and yields null when none
         // do.
         ServerUser? user = (await _userDatabase.GetAsync(
-                Shared.Users.UserDatabaseQuery.All.WithUserIds(userId),
+                UserDatabaseQuery.All.WithUserIds(userId),
                 cancellationToken)
             .ConfigureAwait(false))
             .SingleOrDefault();
@@ -39,7 +38,7 @@ public partial class UserService : IUserService
         using var profilerTask = Profiler.Task("UserService.SetMailErrorAsync");
 
         ServerUser? user = (await _userDatabase.GetAsync(
-                Shared.Users.UserDatabaseQuery.All.WithUserIds(new[] { userId }),
+                UserDatabaseQuery.All.WithUserIds(userId),
                 cancellationToken)
             .ConfigureAwait(false))
             .SingleOrDefault();
@@ -83,7 +82,7 @@ public partial class UserService : IUserService
         // This lookup uses CancellationToken.None, so cancelling the request does not interrupt
         // it; only the final save observes the caller's token.
         ServerUser? existingUser = (await _userDatabase.GetAsync(
-                Shared.Users.UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey),
+                UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey),
                 CancellationToken.None)
             .ConfigureAwait(false))
             .SingleOrDefault();

@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;

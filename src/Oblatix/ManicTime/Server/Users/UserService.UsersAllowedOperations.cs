@@ -22,6 +22,6 @@ public partial class UserService : IUserService
 
         UsersAllowedOperationsBuilder usersOperationBuilder = new(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
 
-        return users.ToDictionary(a => a.UserId, usersOperationBuilder.GetUserAllowedOperations);
+        return users.ToDictionary(a => a.UserId, usersOperationBuilder.GetAllowedOperations);
     }
 }

@@ -144,11 +144,8 @@ public partial class UserService : IUserService
                 "Error occurred while removing user '{@UserId}' references after user was deleted",
                 userId);
 
-            var errorMessage = "Error while removing user references after deletion!";
-            const bool excludePii = false;
-
-            await TransactionContext.RollbackAsync(errorMessage: errorMessage,
-                excludePii: excludePii,
+            await TransactionContext.RollbackAsync(errorMessage: "Error while removing user references after deletion!",
+                excludePii: false,
                 cancellationToken: cancellationToken);
 
             // Rethrown after the rollback, so the caller still sees the failure even though the
@@ -178,11 +175,8 @@ public partial class UserService : IUserService
         {
             _logger.LogError(exception, "Error occurred while removing all deleted users' references");
 
-            var errorMessage = "Error while removing deleted user references!";
-            const bool excludePii = false;
-
-            await TransactionContext.RollbackAsync(errorMessage: errorMessage,
-                excludePii: excludePii,
+            await TransactionContext.RollbackAsync(errorMessage: "Error while removing deleted user references!",
+                excludePii: false,
                 cancellationToken: cancellationToken);
 
             throw;
@@ -303,10 +297,7 @@ public partial class UserService : IUserService
 
         if (failedResult != null)
         {
-            var exception = failedResult.Exception;
-            var status = failedResult.Status;
-
-            throw new ProMTException(exception, status);
+            throw new ProMTException(failedResult.Exception, failedResult.Status);
         }
 
         // Successful results with no user, such as sources with no match, are dropped. The array
@@ -341,7 +332,7 @@ public partial class UserService : IUserService
 
             try
             {
-                await LeaveAndTransferTimelines(discardedUserId: sameUserWithDifferentGuid.Id,
+                await LeaveAndTransferTimelines(discardedUserId: sameUserWithDifferentGuid.UserId,
                     newUserId: userSource.UserId, cancellationToken: cancellationToken);
             }
             catch (Exception exception)
@@ -426,14 +417,14 @@ public partial class UserService : IUserService
             normalLogLevelIssue: null,
             normalLogLevelMessage: $"User GUID of remote user was changed. Creating the new user object and " +
                                    $"user and moving time " +
-                                   $"of the old user with ID {user.Id}!",
+                                   $"of the old user with ID {user.UserId}!",
             task: async () =>
             {
                 await _logger.LogWarningAsync(message: $"User GUID of remote user id: {userSource.UserId} and " +
                                                        $"name {userSource.UserModifiableFields.Name} was changed. " +
                                                        $"Creating the new user object and " +
                                                        $"user and moving time " +
-                                                       $"of the old user with ID {user.Id} " +
+                                                       $"of the old user with ID {user.UserId} " +
                                                        $"which has the old GUID! " +
                                                        $"Old User username: " +
                                                        $"{user.Username}",
@@ -447,18 +438,18 @@ public partial class UserService : IUserService
         // user's username while both records exist.
         userWithNewGuid.Username = userSourceUserGuid.Value.ToProMTUsername();
 
-        var userCreateAnguUpdateResult =
+        var userCreateAndUpdateResult =
             await _userDatabase.AddOrUpdateBatchAsync(userWithNewGuid, cancellationToken);
 
         // The source is now the new record's, so its timelines move there from the old user.
-        userSource.UserId = userCreateAnguUpdateResult.Entity.UserId;
+        userSource.UserId = userCreateAndUpdateResult.Entity.UserId;
 
         // Runs inside the old user's context scope, with the new entity's UserId as the target of
         // the timeline sync.
         await _userContextScopeFactory.UserContextScopeAsync(user.UserId, cancellationToken, async delegate
         {
             await AssignmentUpdaterExtensions.SynchronizeTimelinesToNewUser(cancellationToken, _timelineService,
-                _assignmentUpdaterFactory, user.UserId, userCreateAnguUpdateResult.Entity.UserId);
+                _assignmentUpdaterFactory, user.UserId, userCreateAndUpdateResult.Entity.UserId);
         });
 
         return user;
@@ -486,7 +477,7 @@ public partial class UserService : IUserService
 
         // The token depends on PasswordResetStateId, and the token generator is given a lifetime
         // of seven days.
-        var resetToken = _tokenGenerator.GenerateToken(serverUser.Id,
+        var resetToken = _tokenGenerator.GenerateToken(serverUser.UserId,
             serverUser.PasswordResetStateId,
             TimeSpan.FromDays(7));
 
@@ -535,7 +526,7 @@ public partial class UserService : IUserService
             {"Link", link},
             {
                 "ScriptName",
-                _multitenancySettings.IsMultitenancyEnabled
+                _multitenancySettings.Enabled
                     ? _multitenancySettings.CompanyName
                     : "ManicTime Server"
             },

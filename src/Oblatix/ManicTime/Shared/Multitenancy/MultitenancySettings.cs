@@ -6,13 +6,11 @@ namespace Oblatix.ManicTime.Shared.Multitenancy;
 public interface IMultitenancySettings
 {
     bool Enabled { get; }
-    bool IsMultitenancyEnabled { get; }
     string CompanyName { get; }
 }
 
 public class MultitenancySettings(GlobalAppSettings settings) : IMultitenancySettings
 {
     public bool Enabled => settings.GetSnapshot().MultitenancyEnabled();
-    public bool IsMultitenancyEnabled => Enabled;
     public string CompanyName => settings.GetSnapshot().Get<string>("CompanyName") ?? "";
 }

@@ -24,7 +24,6 @@ public class UserModifiableFields
 public class UserDetails(string name, string? email)
 {
     public string Name { get; } = name;
-    public string FullName => Name;
     public string? Email { get; } = email;
 }
 

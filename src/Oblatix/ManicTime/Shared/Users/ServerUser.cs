@@ -9,15 +9,12 @@ namespace Oblatix.ManicTime.Shared.Users;
 public class ServerUser
 {
     public int UserId { get; set; }
-    public int Id => UserId;
     public Guid UserGuid { get; set; }
     public string UserType { get; set; } = "";
     public string UserKey { get; set; } = "";
     public string Username { get; set; } = "";
     public string DisplayName { get; set; } = "";
-    public string Name => DisplayName;
     public string? Email { get; set; }
-    public string? EMail => Email;
     public string? EMail2 { get; set; }
     public string? DomainName { get; set; }
     public string? FirstName { get; set; }
