@@ -21,7 +21,7 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        var timelineDebugState = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        var timelineDebugState = await GetTimelineDebugStateAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         if (timelineDebugState == null)
         {
             return $"Error on timeline {timelineKey}. {ex}";
@@ -32,7 +32,7 @@ public class ErrorHelper
         }
     }
 
-    private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>> GetTimelineDebugStateAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {

@@ -48,8 +48,8 @@ public class UiRequestAuthenticationMiddleware
 
     private static async Task AuthenticateUiRequestAsync(HttpContext context, string requestName)
     {
-        var messageCache = context.RequestServices.GetRequiredService<RequestTypeCache>();
-        var requestType = messageCache.GetType(requestName);
+        var requestTypeCache = context.RequestServices.GetRequiredService<RequestTypeCache>();
+        var requestType = requestTypeCache.GetType(requestName);
         // Request names that are unknown, or types without the attribute, skip authentication.
         // Attributes inherited from base types are ignored.
         var attribute = requestType?.GetCustomAttribute<UiRequestAttribute>(false);
@@ -57,10 +57,10 @@ public class UiRequestAuthenticationMiddleware
         {
             var authorizationPolicyProvider = context.RequestServices.GetRequiredService<IAuthorizationPolicyProvider>();
             var authorizationPolicy = await authorizationPolicyProvider.GetDefaultPolicyAsync();
-            var authenticateService = context.RequestServices.GetRequiredService<IPolicyEvaluator>();
+            var policyEvaluator = context.RequestServices.GetRequiredService<IPolicyEvaluator>();
             // Some requests can be anonymous.
             // They are handled inside controller.
-            await authenticateService.AuthenticateAsync(authorizationPolicy, context);
+            await policyEvaluator.AuthenticateAsync(authorizationPolicy, context);
         }
     }
 }

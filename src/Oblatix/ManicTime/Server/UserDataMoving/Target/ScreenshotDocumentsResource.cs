@@ -10,9 +10,9 @@ public class ScreenshotDocumentsResource
     /// <summary>
     /// Create demands an environment id, while the settable property stays nullable.
     /// </summary>
-    public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence) => new()
+    public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence) => new()
     {
-        OpenIdConnectUserId = OpenIdConnectUserId,
+        OpenIdConnectUserId = openIdConnectUserId,
         EnvironmentId = environmentId,
         ScreenshotTime = screenshotTime,
         Sequence = sequence

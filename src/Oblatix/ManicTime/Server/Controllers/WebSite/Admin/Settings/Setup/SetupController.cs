@@ -67,16 +67,16 @@ public class SetupController : Controller
             var settings = _globalAppSettings.GetSnapshot();
             if (settings.AuthenticationType() == "ManicTime")
             {
-                var user = await _userDatabase.GetAsync(
+                var users = await _userDatabase.GetAsync(
                     UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.ToLower()),
                     cancellationToken);
 
-                if (user.Length == 0)
+                if (users.Length == 0)
                     return ClientValidStatus.Invalid;
 
-                var loggableProperties = user.SingleOrDefault(a => a.LockSecret is null);
+                var unlockedUser = users.SingleOrDefault(a => a.LockSecret is null);
 
-                return loggableProperties == null ? ClientValidStatus.Invalid : ClientValidStatus.Verified;
+                return unlockedUser == null ? ClientValidStatus.Invalid : ClientValidStatus.Verified;
             }
             else
             {
@@ -118,14 +118,13 @@ public class SetupController : Controller
         var deployment = _globalAppSettings.GetSnapshot().GetDeploymentContent();
 
         deployment ??= new DeploymentFileDto();
-        var deploymentFile = deployment;
 
-        var server = deploymentFile.Server ??= new ClientSettingsServerDto();
+        var server = deployment.Server ??= new ClientSettingsServerDto();
         server.Url ??= $"{Request.Scheme}://{Request.Host}";
 
-        deploymentFile._override = "forbid";
+        deployment._override = "forbid";
 
-        return Json(deploymentFile, new JsonSerializerSettings
+        return Json(deployment, new JsonSerializerSettings
         {
             Formatting = Formatting.Indented,
             NullValueHandling = NullValueHandling.Ignore,
