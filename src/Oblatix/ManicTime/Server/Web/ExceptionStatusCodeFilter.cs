@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 
@@ -10,9 +11,9 @@ public class ExceptionStatusCodeFilter : IExceptionFilter
     {
         int? statusCode = context.Exception switch
         {
-            UnauthorizedAccessException => 403,
-            NotFoundException => 404,
-            OperationValidationException => 400,
+            UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+            NotFoundException => StatusCodes.Status404NotFound,
+            OperationValidationException => StatusCodes.Status400BadRequest,
             _ => null
         };
         if (statusCode == null) return;

@@ -6,7 +6,6 @@ public interface ITimelineService
 
     Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken);
 
-    /// <summary>A timeline without a key is stored under a new one.</summary>
     Task<Timeline> SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken);
 
     Task DeleteTimelineAsync(string timelineKey, string reason, string? details = null, CancellationToken cancellationToken = default);

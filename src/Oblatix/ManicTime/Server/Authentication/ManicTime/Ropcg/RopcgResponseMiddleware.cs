@@ -33,7 +33,7 @@ public class RopcgResponseMiddleware
         // The header must equal exactly "Bearer"; a challenge carrying parameters or several
         // values does not match.
         if (context.Response.Headers[HeaderNames.WWWAuthenticate] == "Bearer")
-            if (context.Response is { StatusCode: 401, HasStarted: false })
+            if (context.Response is { StatusCode: StatusCodes.Status401Unauthorized, HasStarted: false })
             {
                 var resource = new V3HomeResource
                 {
