@@ -5,7 +5,7 @@ public class AsyncLockWithKey
 {
     private readonly SemaphoreSlim _semaphore = new(1, 1);
 
-    /// <summary>The one lock is a single lock for every key, as its only user asks.</summary>
+    /// <summary>One lock serves every key.</summary>
     public AsyncLockWithKey(bool singleLock)
     {
     }

@@ -7,7 +7,7 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-/// <summary>The members that the other parts of the user service call and none of them declares.</summary>
+/// <summary>The user service's helpers: the get-or-create results, the retried save and the directory lookups.</summary>
 public partial class UserService
 {
     private readonly CustomWorkTimeSettingsService _customWorkTimeSettingsService;
